@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Text;
-using ElneTix.Diagnostics;
 using ElneTix.Services;
 
 // Official MSI library types

@@ -347,12 +347,12 @@ namespace ElneTix.Core
             int payloadLength,
             string description)
         {
-            // Only Set_Data writes are rated WriteBoundedControl; every other write method,
-            // including Set_Range, is rated PolicyWrite. The method name is compared
-            // case-insensitively, so "set_data" gets the same rating.
+            // Only Set_Data writes, which include the 0xDC switch bits, are rated HardwareSwitch;
+            // every other write method, including Set_Range, is rated HardwarePolicy. The method
+            // name is compared case-insensitively, so "set_data" gets the same rating.
             var risk = string.Equals(methodName, "Set_Data", StringComparison.OrdinalIgnoreCase)
-                ? ThermalInfoWriteRisk.WriteBoundedControl
-                : ThermalInfoWriteRisk.PolicyWrite;
+                ? ThermalInfoWriteRisk.HardwareSwitch
+                : ThermalInfoWriteRisk.HardwarePolicy;
 
             return new ThermalInfoWmiOperation(
                 key,
