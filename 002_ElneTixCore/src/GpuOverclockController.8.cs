@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security.Principal;
-using ElneTix.Config;
-using ElneTix.Tuning;
 
 namespace ElneTix.Core
 {
@@ -404,6 +402,7 @@ namespace ElneTix.Core
                         writeCandidate = item.writeCandidate,
                         source = "nvapi64.dll / nvapi_QueryInterface",
                         note = item.note,
+                        feature = item.feature,
                     };
                 }).ToList();
             }

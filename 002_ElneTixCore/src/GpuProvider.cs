@@ -178,6 +178,7 @@ namespace ElneTix.Core
         public bool writeCandidate { get; set; }
         public string source { get; set; }
         public string note { get; set; }
+        public string feature { get; set; }
     }
 
     public sealed class GpuNvapiPrivateProbe

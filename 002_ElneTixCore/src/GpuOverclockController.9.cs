@@ -923,6 +923,26 @@ namespace ElneTix.Core
 
                 return VoltageToAfterburnerRawIndex(voltageMv);
             }
+
+            private static List<AfterburnerVfWritePoint> BuildAfterburnerVfResetPlan()
+            {
+                var result = new List<AfterburnerVfWritePoint>();
+                for (int rawIndex = 0; rawIndex < AfterburnerVfCurvePointCount; rawIndex++)
+                {
+                    // The voltage of each reset point comes from the raw grid: minimum voltage
+                    // plus index times step, rounded to whole mV.
+                    int targetVoltageMv = (int)Math.Round(AfterburnerVfRawMinVoltageMv + rawIndex * AfterburnerVfVoltageStepMv);
+
+                    result.Add(new AfterburnerVfWritePoint
+                    {
+                        rawIndex = rawIndex,
+                        voltageMv = targetVoltageMv,
+                        frequencyMhz = 0,
+                        offsetKHz = 0
+                    });
+                }
+                return result;
+            }
         }
     }
 }
