@@ -22,9 +22,6 @@ namespace ElneTix.Core
 {
     public sealed partial class MsiKeyboardLightingController : IDisposable
     {
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool WriteFile(SafeFileHandle hFile, byte[] lpBuffer, int nNumberOfBytesToWrite, out int lpNumberOfBytesWritten, IntPtr lpOverlapped);
-        private bool _externalBrightnessChanged;
         private const string SteelSeriesFnF8PoisonRecoveryOverrideFileName = "steelseries-fn-f8-poison-recovery.enabled";
         private const string ReactiveFadeDefaultFlashColor = "#00FFFF";
         private HidDeviceInfo _steelSeriesNativeAnimationDevice;
@@ -32,11 +29,7 @@ namespace ElneTix.Core
         private long _steelSeriesNativeAnimationStartTimestamp;
         private int _pendingSteelSeriesNativeAnimationOffsetMs;
         private string _lastSteelSeriesDriverInstallStatus;
-        private bool _lastSteelSeriesDriverInstallSucceeded;
-        private bool _lastSteelSeriesDriverRebootRequired;
         private const string SteelSeriesMsiAcpiKeyboardHardwareId = "ACPI\\MSI0007";
-        private const int SteelSeriesDriverInstallThrottleMinutes = 10;
-        private static readonly JsonSerializerOptions JsonOptions;
         private static readonly string[] RequiredSteelSeriesNativeDriverFiles;
 
         private LightingState CreateState(bool supported, string deviceType, string deviceName, string message, LightingApplyRequest current, ushort productId = 0, ushort auxiliaryProductId = 0, string auxiliaryDeviceName = null)
@@ -384,7 +377,7 @@ namespace ElneTix.Core
                 };
                 // The file is overwritten in full. Any failure is silently dropped, so saving
                 // state never interrupts applying lighting.
-                File.WriteAllText(path, JsonSerializer.Serialize(snapshot), Encoding.UTF8);
+                File.WriteAllText(path, JsonSerializer.Serialize(snapshot, JsonOptions), Encoding.UTF8);
             }
             catch
             {

@@ -13,29 +13,9 @@ namespace ElneTix.Core
 {
     public sealed partial class MsiKeyboardLightingController : IDisposable
     {
-        private const int SteelSeriesNativeReportRetryDelayMs = 25;
-        private const int MsiMysticLightZoneCount = 26;
-        private const int GgRaider18CapturedAlcFrameLength = 12;
-        private const string ReactiveFadeDefaultFlashColor = "#00FFFF";
-        private const int SteelSeriesDriverInstallThrottleMinutes = 10;
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool WriteFile(
-            SafeFileHandle hFile,
-            byte[] lpBuffer,
-            int nNumberOfBytesToWrite,
-            out int lpNumberOfBytesWritten,
-            IntPtr lpOverlapped);
-
-        private static readonly JsonSerializerOptions JsonOptions;
-
         private static readonly HashSet<string> GameSenseKeyboardZoneSet;
 
         private static readonly HashSet<string> GameSensePerKeyZoneSet;
-
-        private static readonly string[] GameSenseNumberedZones;
-
-        private static readonly SteelSeriesNativeKey[] SteelSeriesNativeKeys;
 
         private static readonly Dictionary<string, byte[]> SteelSeriesNativeZoneMap;
 

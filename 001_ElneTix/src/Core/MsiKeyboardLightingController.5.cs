@@ -23,8 +23,6 @@ namespace ElneTix.Core
         private const int SteelSeriesNativeIoReportLength = 65;
         private const int SteelSeriesKlc071IoEntryMaxCount = 14;
         private const int SteelSeriesNativeInitBlockSize = 42;
-        private const int SteelSeriesNativeReportRetryDelayMs = 25;
-        private const int MsiMysticLightZoneCount = 26;
         private const int SteelSeriesSsps2OpenPayloadLength = 70;
         private const int GameSenseBitmapWidth = 22;
         private const int GgCapturedPresetFramePeriodMs = 53;
