@@ -765,7 +765,7 @@ namespace ElneTix
             yield return BuildMsiSupportSearchUrl(modelQuery);
         }
 
-        private static string BuildMsiSupportPageUrl(string modelQuery)
+        internal static string BuildMsiSupportPageUrl(string modelQuery)
         {
             string slug = BuildSupportSlug(modelQuery);
             string family = BuildSupportFamilySlug(slug);
@@ -902,7 +902,7 @@ namespace ElneTix
             return Path.Combine(GetDriverPackageRoot(), BuildSafeSegment(modelQuery));
         }
 
-        private static string GetDriverPackageRoot()
+        internal static string GetDriverPackageRoot()
         {
             // The cache lives under the user's Documents folder, one subfolder per model.
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ElneTix", "DriverPackages");
@@ -993,7 +993,7 @@ namespace ElneTix
             return $"已检查 {latestCount} 个项目，未发现 MSI 官网静态版本更新。";
         }
 
-        private static string FormatBiosInfo(ManagementObject bios)
+        internal static string FormatBiosInfo(ManagementObject bios)
         {
             string version = WmiString(bios, "SMBIOSBIOSVersion");
             string date = FormatWmiDate(WmiString(bios, "ReleaseDate"));
@@ -1003,7 +1003,7 @@ namespace ElneTix
         /// <summary>
         /// Missing properties, null objects and WMI errors all become an empty string.
         /// </summary>
-        private static string WmiString(ManagementObject item, string property)
+        internal static string WmiString(ManagementObject item, string property)
         {
             try
             {
@@ -1015,7 +1015,7 @@ namespace ElneTix
             }
         }
 
-        private static List<ManagementObject> QueryWmi(string query)
+        internal static List<ManagementObject> QueryWmi(string query)
         {
             var results = new List<ManagementObject>();
             try
@@ -1037,7 +1037,7 @@ namespace ElneTix
         /// <summary>
         /// Returns only the first result, or null on failure. WmiString tolerates the null.
         /// </summary>
-        private static ManagementObject FirstWmi(string query)
+        internal static ManagementObject FirstWmi(string query)
         {
             try
             {
@@ -1074,7 +1074,7 @@ namespace ElneTix
         /// Cuts at the first parenthesis unless it is the first character. For example, "ABC 15 X1
         /// (MS-1234)" becomes "ABC 15 X1".
         /// </summary>
-        private static string NormalizeMsiSupportQuery(string model)
+        internal static string NormalizeMsiSupportQuery(string model)
         {
             string value = FirstNonEmpty(model, "MSI Laptop");
             int idx = value.IndexOf('(');
@@ -1085,7 +1085,7 @@ namespace ElneTix
             return value.Trim();
         }
 
-        private static string BuildMsiSupportSearchUrl(string model)
+        internal static string BuildMsiSupportSearchUrl(string model)
         {
             string product = Uri.EscapeDataString(FirstNonEmpty(model, "MSI Laptop"));
             return "https://www.msi.com/support/download/?product%5Bquery%5D=" + product;
@@ -1124,7 +1124,7 @@ namespace ElneTix
         /// <summary>
         /// Whitespace counts as empty, and the returned value is trimmed.
         /// </summary>
-        private static string FirstNonEmpty(params string[] values)
+        internal static string FirstNonEmpty(params string[] values)
         {
             if (values == null)
             {
@@ -1140,12 +1140,12 @@ namespace ElneTix
             return string.Empty;
         }
 
-        private static string JoinNonEmpty(string separator, params string[] values)
+        internal static string JoinNonEmpty(string separator, params string[] values)
         {
             return string.Join(separator, (values ?? new string[0]).Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value.Trim()));
         }
 
-        private static bool ContainsText(string text, string value)
+        internal static bool ContainsText(string text, string value)
         {
             return !string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(value) && text.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
         }

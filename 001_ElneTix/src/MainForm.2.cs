@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using ElneTix.Core;
+using static ElneTix.DriverUpdateService;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.WinForms;
 

@@ -19,6 +19,7 @@ using System.Windows.Forms;
 using ElneTix.Core;
 
 using ElneTix.Services;
+using static ElneTix.DriverUpdateService;
 
 namespace ElneTix;
 

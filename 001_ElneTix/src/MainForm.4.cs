@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using ElneTix.Core;
 using ElneTix.Services;
+using static ElneTix.DriverUpdateService;
 
 namespace ElneTix
 {

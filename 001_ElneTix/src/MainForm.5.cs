@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ElneTix.Core;
 using ElneTix.Services;
+using static ElneTix.DriverUpdateService;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -613,6 +614,7 @@ namespace ElneTix
                         if (currentPower.HasValue && currentPower.Value > 0.5 && currentPower.Value < 500)
                         {
                             _lastWmiCpuPowerSource = "Win32_Processor.CurrentPower";
+                            _lastWmiCpuPowerWatts = currentPower.Value;
                             return currentPower.Value;
                         }
                     }

@@ -17,6 +17,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System.Management;
 using LibreHardwareMonitor.Hardware;
+using static ElneTix.DriverUpdateService;
 
 namespace ElneTix
 {

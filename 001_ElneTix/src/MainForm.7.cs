@@ -8,6 +8,7 @@ using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using ElneTix.Core;
 using ElneTix.Services;
+using static ElneTix.DriverUpdateService;
 using Microsoft.Web.WebView2.WinForms;
 
 namespace ElneTix

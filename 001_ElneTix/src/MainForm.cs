@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Windows.Forms;
 using ElneTix.Core;
 using ElneTix.Services;
+using static ElneTix.DriverUpdateService;
 
 namespace ElneTix
 {

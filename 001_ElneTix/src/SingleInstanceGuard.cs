@@ -28,7 +28,19 @@ internal sealed class SingleInstanceGuard : IDisposable
     /// registration failed, and then no show request is sent or recognised.
     /// </summary>
     public static int ShowExistingMainWindowMessage { get; } =
-        RegisterWindowMessage(ShowExistingMainWindowMessageName);
+        TryRegisterWindowMessage(ShowExistingMainWindowMessageName);
+
+    private static int TryRegisterWindowMessage(string name)
+    {
+        try
+        {
+            return RegisterWindowMessage(name);
+        }
+        catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
+        {
+            return 0;
+        }
+    }
 
     private SingleInstanceGuard(Mutex mutex)
     {

@@ -3,6 +3,14 @@ using System.Windows.Forms;
 
 namespace ElneTix.UI
 {
+    public enum ErrorSeverity
+    {
+        Info,
+        Warning,
+        Error,
+        Critical
+    }
+
     /// <summary>
     /// 用户友好的错误信息类
     /// 将技术性错误转换为用户可理解的描述
