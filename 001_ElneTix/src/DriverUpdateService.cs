@@ -727,12 +727,8 @@ namespace ElneTix
                 using (var client = new TimeoutWebClient())
                 {
                     // The fetched text is expected to contain markdown links, which
-                    // ParseSupportMarkdown matches. A URL that already carries the prefix is not
-                    // wrapped again.
-                    string readerUrl = url.StartsWith("https://r.jina.ai/http://", StringComparison.OrdinalIgnoreCase)
-                        ? url
-                        : "https://r.jina.ai/http://" + url;
-                    return client.DownloadString(readerUrl);
+                    // ParseSupportMarkdown matches.
+                    return client.DownloadString(BuildReaderUrl(url));
                 }
             }
             catch
@@ -741,6 +737,17 @@ namespace ElneTix
                 // candidate with no content.
                 return string.Empty;
             }
+        }
+
+        /// <summary>
+        /// The reader takes the page's own absolute URL after its prefix; a URL that already
+        /// carries the prefix is not wrapped again.
+        /// </summary>
+        internal static string BuildReaderUrl(string url)
+        {
+            return url.StartsWith("https://r.jina.ai/", StringComparison.OrdinalIgnoreCase)
+                ? url
+                : "https://r.jina.ai/" + url;
         }
 
         /// <summary>
@@ -1152,7 +1159,7 @@ namespace ElneTix
 
         private static string NormalizeCategoryKey(string category)
         {
-            return NormalizeVersion(category);
+            return NormalizeVersion(category).ToLowerInvariant();
         }
 
         private static string NormalizeModelKey(string model)

@@ -469,7 +469,7 @@ namespace ElneTix
                     return GetFanCalibrationStatus();
                 }
 
-                if (_ec == null && _thermalInfoReader == null)
+                if (_ec == null && _thermalInfoReader.GetSnapshot()?.IsAvailable != true)
                 {
                     return new { success = false, running = false, message = "EC 与 ThermalInfo 均不可用，无法校准风扇。" };
                 }
@@ -514,9 +514,15 @@ namespace ElneTix
                 coolerBoost.SetFullBlast(wasOn);
             }
 
+            FinishFanCalibration(token.IsCancellationRequested);
+        }
+
+        /// <summary>The median of each fan's samples becomes its full-speed reference, saved to disk.</summary>
+        private void FinishFanCalibration(bool cancelled)
+        {
             lock (_fanCalibrationLock)
             {
-                if (token.IsCancellationRequested)
+                if (cancelled)
                 {
                     _fanCalibrationStatus = "cancelled";
                     _fanCalibrationMessage = "风扇校准已取消。";

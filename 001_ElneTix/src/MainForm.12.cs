@@ -56,58 +56,7 @@ namespace ElneTix
             {
                 try
                 {
-                    var snapshot = _parser?.GetMonitoringSnapshot();
-                    var thermalInfo = _thermalInfoReader.GetSnapshot();
-                    var cpuSensors = _hardwareSensors.Read();
-                    var ipf = _ipfTelemetryReader.Read();
-                    double? cpuFrequency = ResolveCpuFrequencyGhz(cpuSensors, ipf);
-                    double? cpuPower = ResolveCpuPowerWatts(cpuSensors, ipf);
-                    GpuTelemetry gpu = tray ? null : _gpuOverclock.GetTelemetry(0);
-                    var fans = new
-                    {
-                        cpuFanRpm = SelectFanRpmValue(snapshot?.CpuFanRpm ?? 0, thermalInfo?.CpuFanRpm),
-                        gpuFanRpm = SelectFanRpmValue(snapshot?.GpuFanRpm ?? 0, thermalInfo?.GpuFanRpm),
-                        cpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.CpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.CpuFanSpeedPercent),
-                        gpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.GpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.GpuFanSpeedPercent)
-                    };
-                    lock (_monitoringLock)
-                    {
-                        var now = DateTime.UtcNow;
-                        _monitoringTelemetry.CpuFrequencyGhz = cpuFrequency;
-                        _monitoringTelemetry.CpuFrequencySource = _lastActualCpuFrequencyGhz.HasValue ? "PerformanceCounter" : _lastSensorCpuFrequencyGhz.HasValue ? "LibreHardwareMonitor" : _lastIpfCpuFrequencyGhz.HasValue ? "IPF" : "WMI";
-                        _monitoringTelemetry.CpuFrequencyUpdatedUtc = now;
-                        _monitoringTelemetry.CpuPowerWatts = cpuPower;
-                        _monitoringTelemetry.CpuPowerSource = _lastCpuPowerSource;
-                        _monitoringTelemetry.CpuPowerUpdatedUtc = now;
-                        _monitoringTelemetry.GpuFrequencyGhz = MhzToGhz(gpu?.coreClock);
-                        _monitoringTelemetry.GpuFrequencySource = gpu?.powerSource;
-                        _monitoringTelemetry.GpuFrequencyUpdatedUtc = gpu == null ? _monitoringTelemetry.GpuFrequencyUpdatedUtc : now;
-                        _monitoringTelemetry.GpuPowerWatts = gpu?.powerDraw;
-                        _monitoringTelemetry.GpuPowerSource = gpu?.powerSource;
-                        _monitoringTelemetry.GpuPowerUpdatedUtc = gpu == null ? _monitoringTelemetry.GpuPowerUpdatedUtc : now;
-                        _monitoringTelemetry.IpfTelemetry = ipf;
-                    }
-
-                    var push = new
-                    {
-                        type = "monitor",
-                        view = _dashboardMonitorView,
-                        cpuTemp = thermalInfo?.CpuTemperature ?? (snapshot != null && snapshot.CpuTemp > 0 ? snapshot.CpuTemp : (int?)null),
-                        gpuTemp = thermalInfo?.GpuTemperature ?? (snapshot != null && snapshot.GpuTemp > 0 ? snapshot.GpuTemp : (int?)null),
-                        fans.cpuFanRpm,
-                        fans.gpuFanRpm,
-                        fans.cpuFanPercent,
-                        fans.gpuFanPercent,
-                        cpuFrequencyGhz = cpuFrequency,
-                        cpuPowerWatts = cpuPower,
-                        gpuFrequencyGhz = MhzToGhz(gpu?.coreClock),
-                        gpuPowerWatts = gpu?.powerDraw,
-                        gpuUsage = gpu?.usage,
-                        ecConnected = _ec != null && _ec.IsConnected
-                    };
-                    WriteTelemetryDiagnostics(cpuSensors, thermalInfo, gpu, ipf, cpuFrequency, cpuPower, gpu?.powerDraw);
-                    WriteMonitorPushDiagnostics(snapshot, cpuSensors, thermalInfo, gpu, ipf, cpuPower, gpu?.powerDraw, fans);
-                    PostMessage(JsonSerializer.Serialize(push, MonitorPushJsonOptions));
+                    PostMessage(BuildMonitorPushMessage(tray));
                 }
                 catch (Exception ex)
                 {
@@ -118,6 +67,63 @@ namespace ElneTix
                     Interlocked.Exchange(ref _monitorSampleInFlight, 0);
                 }
             });
+        }
+
+        /// <summary>Samples every source once, updates the telemetry cache and returns the push JSON.</summary>
+        internal string BuildMonitorPushMessage(bool tray)
+        {
+            var snapshot = _parser?.GetMonitoringSnapshot();
+            var thermalInfo = _thermalInfoReader.GetSnapshot();
+            var cpuSensors = _hardwareSensors.Read();
+            var ipf = _ipfTelemetryReader.Read();
+            double? cpuFrequency = ResolveCpuFrequencyGhz(cpuSensors, ipf);
+            double? cpuPower = ResolveCpuPowerWatts(cpuSensors, ipf);
+            GpuTelemetry gpu = tray ? null : _gpuOverclock.GetTelemetry(0);
+            var fans = new
+            {
+                cpuFanRpm = SelectFanRpmValue(snapshot?.CpuFanRpm ?? 0, thermalInfo?.CpuFanRpm),
+                gpuFanRpm = SelectFanRpmValue(snapshot?.GpuFanRpm ?? 0, thermalInfo?.GpuFanRpm),
+                cpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.CpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.CpuFanSpeedPercent),
+                gpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.GpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.GpuFanSpeedPercent)
+            };
+            lock (_monitoringLock)
+            {
+                var now = DateTime.UtcNow;
+                _monitoringTelemetry.CpuFrequencyGhz = cpuFrequency;
+                _monitoringTelemetry.CpuFrequencySource = _lastActualCpuFrequencyGhz.HasValue ? "PerformanceCounter" : _lastSensorCpuFrequencyGhz.HasValue ? "LibreHardwareMonitor" : _lastIpfCpuFrequencyGhz.HasValue ? "IPF" : "WMI";
+                _monitoringTelemetry.CpuFrequencyUpdatedUtc = now;
+                _monitoringTelemetry.CpuPowerWatts = cpuPower;
+                _monitoringTelemetry.CpuPowerSource = _lastCpuPowerSource;
+                _monitoringTelemetry.CpuPowerUpdatedUtc = now;
+                _monitoringTelemetry.GpuFrequencyGhz = MhzToGhz(gpu?.coreClock);
+                _monitoringTelemetry.GpuFrequencySource = gpu?.powerSource;
+                _monitoringTelemetry.GpuFrequencyUpdatedUtc = gpu == null ? _monitoringTelemetry.GpuFrequencyUpdatedUtc : now;
+                _monitoringTelemetry.GpuPowerWatts = gpu?.powerDraw;
+                _monitoringTelemetry.GpuPowerSource = gpu?.powerSource;
+                _monitoringTelemetry.GpuPowerUpdatedUtc = gpu == null ? _monitoringTelemetry.GpuPowerUpdatedUtc : now;
+                _monitoringTelemetry.IpfTelemetry = ipf;
+            }
+
+            var push = new
+            {
+                type = "monitor",
+                view = _dashboardMonitorView,
+                cpuTemp = thermalInfo?.CpuTemperature ?? (snapshot != null && snapshot.CpuTemp > 0 ? snapshot.CpuTemp : (int?)null),
+                gpuTemp = thermalInfo?.GpuTemperature ?? (snapshot != null && snapshot.GpuTemp > 0 ? snapshot.GpuTemp : (int?)null),
+                fans.cpuFanRpm,
+                fans.gpuFanRpm,
+                fans.cpuFanPercent,
+                fans.gpuFanPercent,
+                cpuFrequencyGhz = cpuFrequency,
+                cpuPowerWatts = cpuPower,
+                gpuFrequencyGhz = MhzToGhz(gpu?.coreClock),
+                gpuPowerWatts = gpu?.powerDraw,
+                gpuUsage = gpu?.usage,
+                ecConnected = _ec != null && _ec.IsConnected
+            };
+            WriteTelemetryDiagnostics(cpuSensors, thermalInfo, gpu, ipf, cpuFrequency, cpuPower, gpu?.powerDraw);
+            WriteMonitorPushDiagnostics(snapshot, cpuSensors, thermalInfo, gpu, ipf, cpuPower, gpu?.powerDraw, fans);
+            return JsonSerializer.Serialize(push, MonitorPushJsonOptions);
         }
 
         /// <summary>Package power: the sensor library, then IPF, then the MSR energy counter, then WMI.</summary>
