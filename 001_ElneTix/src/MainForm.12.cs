@@ -144,7 +144,7 @@ namespace ElneTix
         {
             lock (_monitoringLock)
             {
-                return (MonitoringTelemetry)typeof(MonitoringTelemetry).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(_monitoringTelemetry, null);
+                return _monitoringTelemetry.Clone();
             }
         }
 

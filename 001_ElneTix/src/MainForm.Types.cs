@@ -275,6 +275,11 @@ namespace ElneTix
         public string GpuPowerSource { get; set; }
         public DateTime GpuPowerUpdatedUtc { get; set; }
         public IpfTelemetrySnapshot IpfTelemetry { get; set; }
+
+        public MonitoringTelemetry Clone()
+        {
+            return (MonitoringTelemetry)MemberwiseClone();
+        }
     }
 }
 

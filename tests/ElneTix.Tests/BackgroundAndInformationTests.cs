@@ -180,6 +180,7 @@ namespace ElneTix.Tests
             Assert.StartsWith(folder, path);
             Assert.StartsWith("scenario_diag_", Path.GetFileName(path));
             Assert.True(new FileInfo(path).Length > 0);
+            Directory.Delete(folder, true);
         }
     }
 }

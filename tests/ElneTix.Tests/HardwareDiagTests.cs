@@ -37,6 +37,7 @@ namespace ElneTix.Tests
             Assert.Contains("message=EC is not connected.", report);
             Assert.Contains("status=driver unavailable", report);
             Assert.Contains("source=skipped", report);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
@@ -62,6 +63,7 @@ namespace ElneTix.Tests
             Assert.Contains("Skipped. Pass --fn or --all-safe to collect this area.", report);
             Assert.Contains("DriverAddResult=skipped (telemetry disabled)", report);
             Assert.DoesNotContain("source=skipped", report);
+            Directory.Delete(folder, true);
         }
     }
 }
