@@ -4,6 +4,10 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Xunit;
 
+// Mono's WinForms driver and libgdiplus are not safe across threads: forms built by test classes
+// running side by side crash or hang the test host, so the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElneTix.Tests
 {
     /// <summary>
