@@ -132,22 +132,6 @@ namespace ElneTix
         public int StateFlags { get; set; }
     }
 
-    /// <summary>DISPLAY_DEVICEW for EnumDisplayDevices.</summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    public struct DisplayDevice
-    {
-        public int cb;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-        public string DeviceName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string DeviceString;
-        public int StateFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string DeviceID;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public string DeviceKey;
-    }
-
     /// <summary>A video controller as WMI lists it.</summary>
     public sealed class GpuDeviceInfo
     {

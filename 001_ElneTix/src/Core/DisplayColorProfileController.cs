@@ -491,16 +491,16 @@ namespace ElneTix.Core
 
         private static string GetPrimaryMonitorDeviceKey()
         {
-            var adapter = new DisplayDeviceInfo { cb = Marshal.SizeOf(typeof(DisplayDeviceInfo)) };
+            var adapter = new DisplayDevice { cb = Marshal.SizeOf(typeof(DisplayDevice)) };
             for (uint index = 0; EnumDisplayDevices(null, index, ref adapter, 0); index++)
             {
                 if ((adapter.StateFlags & 0x4) != 0)
                 {
-                    var monitor = new DisplayDeviceInfo { cb = Marshal.SizeOf(typeof(DisplayDeviceInfo)) };
+                    var monitor = new DisplayDevice { cb = Marshal.SizeOf(typeof(DisplayDevice)) };
                     return EnumDisplayDevices(adapter.DeviceName, 0, ref monitor, EddGetDeviceInterfaceName) ? monitor.DeviceKey : null;
                 }
 
-                adapter.cb = Marshal.SizeOf(typeof(DisplayDeviceInfo));
+                adapter.cb = Marshal.SizeOf(typeof(DisplayDevice));
             }
 
             return null;
@@ -584,21 +584,6 @@ namespace ElneTix.Core
             }
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct DisplayDeviceInfo
-        {
-            public int cb;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
-            public string DeviceName;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-            public string DeviceString;
-            public int StateFlags;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-            public string DeviceID;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-            public string DeviceKey;
-        }
-
         [DllImport("user32.dll")]
         private static extern IntPtr GetDC(IntPtr hWnd);
 
@@ -606,7 +591,7 @@ namespace ElneTix.Core
         private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern bool EnumDisplayDevices(string lpDevice, uint iDevNum, ref DisplayDeviceInfo lpDisplayDevice, uint dwFlags);
+        private static extern bool EnumDisplayDevices(string lpDevice, uint iDevNum, ref DisplayDevice lpDisplayDevice, uint dwFlags);
 
         [DllImport("gdi32.dll", SetLastError = true)]
         private static extern bool SetDeviceGammaRamp(IntPtr hDC, ref GammaRamp lpRamp);
@@ -658,5 +643,21 @@ namespace ElneTix.Core
         public bool success { get; set; }
         public string message { get; set; }
         public DisplayColorProfileState state { get; set; }
+    }
+
+    /// <summary>DISPLAY_DEVICEW for EnumDisplayDevices.</summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct DisplayDevice
+    {
+        public int cb;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+        public string DeviceName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceString;
+        public int StateFlags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string DeviceKey;
     }
 }
