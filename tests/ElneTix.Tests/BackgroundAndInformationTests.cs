@@ -15,31 +15,8 @@ namespace ElneTix.Tests
     /// Background work (monitor push, fan calibration, hotkeys and OSD, power-source OSD) and the
     /// information, diagnostics and driver jobs, driven as the window drives them.
     /// </summary>
-    public class BackgroundAndInformationTests : IDisposable
+    public class BackgroundAndInformationTests : MainFormTestBase
     {
-        private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
-        private readonly MainForm _form = new MainForm(false);
-
-        public void Dispose()
-        {
-            _form.Dispose();
-        }
-
-        private JsonElement Call(string method, string argsJson = "[]")
-        {
-            using (var doc = JsonDocument.Parse(_form.HandleWebMessage("{\"id\":1,\"method\":\"" + method + "\",\"args\":" + argsJson + "}")))
-            {
-                Assert.False(doc.RootElement.TryGetProperty("error", out var error), method + ": " + error);
-                return doc.RootElement.GetProperty("result").Clone();
-            }
-        }
-
-        private object Invoke(Type type, object target, string name, params object[] args)
-        {
-            var method = type.GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            return method.Invoke(method.IsStatic ? null : target, args);
-        }
-
         private object Field(string name, object value = null)
         {
             var field = typeof(MainForm).GetField(name, Any);

@@ -14,29 +14,11 @@ namespace ElneTix.Tests
     /// here every hardware host is absent, so each answers with its controller's failure or
     /// unavailable result. Then the rules those jobs rest on, called by name.
     /// </summary>
-    public class MainFormJobsTests : IDisposable
+    public class MainFormJobsTests : MainFormTestBase
     {
-        private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
-        private readonly MainForm _form = new MainForm(false);
-
-        public void Dispose()
-        {
-            _form.Dispose();
-        }
-
-        private JsonElement Call(string method, string argsJson = "[]")
-        {
-            using (var doc = JsonDocument.Parse(_form.HandleWebMessage("{\"id\":1,\"method\":\"" + method + "\",\"args\":" + argsJson + "}")))
-            {
-                Assert.False(doc.RootElement.TryGetProperty("error", out var error), method + ": " + error);
-                return doc.RootElement.GetProperty("result").Clone();
-            }
-        }
-
         private object Invoke(string name, params object[] args)
         {
-            var method = typeof(MainForm).GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            return method.Invoke(method.IsStatic ? null : _form, args);
+            return Invoke(typeof(MainForm), _form, name, args);
         }
 
         [Fact]
