@@ -406,12 +406,29 @@ namespace ElneTix
             _shellGammaResetWatcherStarted = true;
             try
             {
-                SystemEvents.DisplaySettingsChanged += (sender, e) => ReapplyDisplayColorProfileGuarded(true);
-                SystemEvents.UserPreferenceChanged += (sender, e) => ReapplyDisplayColorProfileGuarded(true);
+                SystemEvents.DisplaySettingsChanged += OnShellGammaReset;
+                SystemEvents.UserPreferenceChanged += OnShellGammaReset;
             }
             catch (Exception ex)
             {
                 Logger.LogWarning(ex, "Shell gamma reset watcher could not start");
+            }
+        }
+
+        private void OnShellGammaReset(object sender, EventArgs e)
+        {
+            ReapplyDisplayColorProfileGuarded(true);
+        }
+
+        private void StopDisplayColorProfileReapply()
+        {
+            _displayColorReapplyTimer?.Dispose();
+            _displayColorReapplyTimer = null;
+            if (_shellGammaResetWatcherStarted)
+            {
+                SystemEvents.DisplaySettingsChanged -= OnShellGammaReset;
+                SystemEvents.UserPreferenceChanged -= OnShellGammaReset;
+                _shellGammaResetWatcherStarted = false;
             }
         }
 

@@ -30,6 +30,9 @@ namespace ElneTix.Core
         private readonly Timer _timer;
         private GpuClockGuardConfig _config;
         private string _lockedApp;
+        private int _lockedGpuIndex;
+        private bool _lockedCoreClock;
+        private bool _lockedMemoryClock;
         private string _lastMessage = string.Empty;
 
         public GpuClockGuardService(SettingsService settings)
@@ -216,18 +219,28 @@ namespace ElneTix.Core
                     return;
                 }
 
-                string running = FindRunningApp();
-                if (running != null && _lockedApp == null)
+                try
                 {
-                    var results = new List<GpuOverclockApplyResult>();
-                    if (_config.coreClockMhz > 0) results.Add(GpuOverclockController.SetSmiClockLock(_config.gpuIndex, "核心锁定频率", "-lgc", _config.coreClockMhz));
-                    if (_config.memoryClockMhz > 0) results.Add(GpuOverclockController.SetSmiClockLock(_config.gpuIndex, "显存锁定频率", "-lmc", _config.memoryClockMhz));
-                    _lockedApp = running;
-                    _lastMessage = running + " 运行中：" + string.Join(" ", results.Select(result => result.message));
+                    string running = FindRunningApp();
+                    if (running != null && _lockedApp == null)
+                    {
+                        var results = new List<GpuOverclockApplyResult>();
+                        _lockedGpuIndex = _config.gpuIndex;
+                        _lockedCoreClock = _config.coreClockMhz > 0;
+                        _lockedMemoryClock = _config.memoryClockMhz > 0;
+                        if (_lockedCoreClock) results.Add(GpuOverclockController.SetSmiClockLock(_lockedGpuIndex, "核心锁定频率", "-lgc", _config.coreClockMhz));
+                        if (_lockedMemoryClock) results.Add(GpuOverclockController.SetSmiClockLock(_lockedGpuIndex, "显存锁定频率", "-lmc", _config.memoryClockMhz));
+                        _lockedApp = running;
+                        _lastMessage = running + " 运行中：" + string.Join(" ", results.Select(result => result.message));
+                    }
+                    else if (running == null && _lockedApp != null)
+                    {
+                        ReleaseLockLocked();
+                    }
                 }
-                else if (running == null && _lockedApp != null)
+                catch (Exception ex)
                 {
-                    ReleaseLockLocked();
+                    Logger.LogWarning(ex, "GPU clock guard poll failed");
                 }
             }
         }
@@ -240,8 +253,8 @@ namespace ElneTix.Core
             }
 
             var results = new List<GpuOverclockApplyResult>();
-            if (_config.coreClockMhz > 0) results.Add(GpuOverclockController.ResetSmiClockLock(_config.gpuIndex, "核心锁定频率", "-rgc"));
-            if (_config.memoryClockMhz > 0) results.Add(GpuOverclockController.ResetSmiClockLock(_config.gpuIndex, "显存锁定频率", "-rmc"));
+            if (_lockedCoreClock) results.Add(GpuOverclockController.ResetSmiClockLock(_lockedGpuIndex, "核心锁定频率", "-rgc"));
+            if (_lockedMemoryClock) results.Add(GpuOverclockController.ResetSmiClockLock(_lockedGpuIndex, "显存锁定频率", "-rmc"));
             _lastMessage = _lockedApp + " 已退出：" + string.Join(" ", results.Select(result => result.message));
             _lockedApp = null;
         }
@@ -253,9 +266,20 @@ namespace ElneTix.Core
             {
                 using (process)
                 {
-                    if (names.Contains(process.ProcessName))
+                    string name;
+                    try
                     {
-                        return process.ProcessName;
+                        name = process.ProcessName;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The process exited after the list was taken.
+                        continue;
+                    }
+
+                    if (names.Contains(name))
+                    {
+                        return name;
                     }
                 }
             }
@@ -348,7 +372,8 @@ namespace ElneTix.Core
                 yield return Path.Combine(programFiles, "Epic Games");
             }
 
-            string systemRoot = Path.GetPathRoot(Environment.SystemDirectory ?? string.Empty);
+            string systemDirectory = Environment.SystemDirectory;
+            string systemRoot = string.IsNullOrEmpty(systemDirectory) ? null : Path.GetPathRoot(systemDirectory);
             if (!string.IsNullOrWhiteSpace(systemRoot))
             {
                 yield return Path.Combine(systemRoot, "XboxGames");

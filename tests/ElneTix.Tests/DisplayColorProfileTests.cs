@@ -118,6 +118,20 @@ namespace ElneTix.Tests
         }
 
         [Fact]
+        public void BrightnessPreview_IsKeptByTheReapplyPasses_AndNotSaved()
+        {
+            var controller = new DisplayColorProfileController(_settings);
+            controller.ImportProfiles(ImportJson());
+            Assert.False(controller.ReapplyConfiguredModeForGuard(false));
+
+            controller.SetBrightness(60, false);
+
+            Assert.True(controller.ReapplyConfiguredModeForGuard(false));
+            Assert.True(controller.ReapplyConfiguredModeForGuard(true));
+            Assert.Equal(100.0, controller.GetState().brightness);
+        }
+
+        [Fact]
         public void Ramp_FollowsTheProfileVcgt_ScaledByBrightness()
         {
             var curve = DisplayColorProfileController.ReadVcgt(Convert.FromBase64String(Icc(200)));

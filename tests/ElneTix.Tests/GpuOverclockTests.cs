@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
@@ -197,6 +199,63 @@ namespace ElneTix.Tests
             }
 
             settings.Delete("gpu-clock-guard");
+        }
+
+        [Fact]
+        public void ScanGames_WithoutASystemDirectory_StillReturnsItsResult()
+        {
+            var settings = new SettingsService();
+            settings.Delete("gpu-clock-guard");
+            using (var guard = new GpuClockGuardService(settings))
+            {
+                var result = guard.ScanGames();
+
+                Assert.True(result.success);
+                Assert.Empty(result.games);
+            }
+        }
+
+        /// <summary>
+        /// A stand-in nvidia-smi.exe on PATH records its arguments; the guard locks while this
+        /// test process (a listed app) runs, the config then moves to another GPU and drops the
+        /// memory clock, and the release still resets what was locked.
+        /// </summary>
+        [Fact]
+        public void Release_ResetsTheGpuAndClocksThatWereLocked_NotTheChangedConfig()
+        {
+            string bin = Path.Combine(Path.GetTempPath(), "elnetix-smi-" + Guid.NewGuid().ToString("N"));
+            string log = Path.Combine(bin, "calls.log");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            var settings = new SettingsService();
+            settings.Delete("gpu-clock-guard");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "nvidia-smi.exe"), "#!/bin/sh\necho \"$*\" >> '" + log + "'\n");
+            Process.Start("chmod", "+x " + Path.Combine(bin, "nvidia-smi.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            try
+            {
+                using (var guard = new GpuClockGuardService(settings))
+                {
+                    guard.SaveConfig("{\"gpuIndex\":1,\"coreClockMhz\":1500,\"memoryClockMhz\":7000,\"apps\":[\"" + Process.GetCurrentProcess().ProcessName + ".exe\"]}");
+                    guard.SetEnabled(true);
+                    var watch = Stopwatch.StartNew();
+                    while (!guard.GetState().active && watch.ElapsedMilliseconds < 10000)
+                    {
+                        System.Threading.Thread.Sleep(50);
+                    }
+
+                    guard.SaveConfig("{\"gpuIndex\":0,\"memoryClockMhz\":0}");
+                    guard.SetEnabled(false);
+                }
+
+                Assert.Equal(new[] { "-i 1 -lgc 1500,1500", "-i 1 -lmc 7000,7000", "-i 1 -rgc", "-i 1 -rmc" }, File.ReadAllLines(log));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(bin, true);
+                settings.Delete("gpu-clock-guard");
+            }
         }
     }
 }

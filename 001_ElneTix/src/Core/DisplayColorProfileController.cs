@@ -29,6 +29,7 @@ namespace ElneTix.Core
         private readonly string _profileDirectory;
         private DisplayColorProfileSettings _config;
         private GammaRamp? _lastAppliedRamp;
+        private double? _previewBrightness;
 
         public DisplayColorProfileController()
             : this(new SettingsService())
@@ -138,6 +139,7 @@ namespace ElneTix.Core
                 }
 
                 _config.configuredMode = entry.mode;
+                _previewBrightness = null;
                 return Save("已切换到 " + entry.label + "。");
             }
         }
@@ -147,6 +149,12 @@ namespace ElneTix.Core
             lock (_lock)
             {
                 double brightness = Math.Max(MinimumBrightness, Math.Min(100.0, double.IsNaN(percent) ? 100.0 : percent));
+                if (!persist)
+                {
+                    // The reapply passes keep the preview until a saved change replaces it.
+                    _previewBrightness = brightness;
+                }
+
                 if (!ApplyRamp(BuildRamp(LoadConfiguredCurve(), brightness), out string message))
                 {
                     return Fail(message);
@@ -158,6 +166,7 @@ namespace ElneTix.Core
                 }
 
                 _config.brightness = brightness;
+                _previewBrightness = null;
                 return Save("亮度已设置为 " + brightness.ToString("0.#") + "%。");
             }
         }
@@ -177,6 +186,7 @@ namespace ElneTix.Core
 
                 _config.configuredMode = null;
                 _config.brightness = 100.0;
+                _previewBrightness = null;
                 return Save("已恢复系统默认色彩。");
             }
         }
@@ -200,6 +210,7 @@ namespace ElneTix.Core
                 }
 
                 _config = new DisplayColorProfileSettings();
+                _previewBrightness = null;
                 _settings.Delete(SettingsKey);
                 return new DisplayColorProfileResult { success = true, message = "已删除导入的色彩配置。", state = BuildState("已删除导入的色彩配置。") };
             }
@@ -222,12 +233,13 @@ namespace ElneTix.Core
                 }
 
                 var entry = _config.profiles.FirstOrDefault(item => string.Equals(item.mode, _config.configuredMode, StringComparison.OrdinalIgnoreCase));
-                if (entry == null && _config.brightness >= 100.0)
+                double brightness = _previewBrightness ?? _config.brightness;
+                if (entry == null && brightness >= 100.0)
                 {
                     return false;
                 }
 
-                var expected = BuildRamp(entry == null ? null : LoadCurve(entry), _config.brightness);
+                var expected = BuildRamp(entry == null ? null : LoadCurve(entry), brightness);
                 if (!force && _lastAppliedRamp.HasValue && _lastAppliedRamp.Value.SameAs(expected) && ReadCurrentRamp(out GammaRamp current) && current.SameAs(expected))
                 {
                     return true;
@@ -235,7 +247,7 @@ namespace ElneTix.Core
 
                 if (force && entry != null)
                 {
-                    ApplyProfile(entry, _config.brightness, out _);
+                    ApplyProfile(entry, brightness, out _);
                 }
                 else
                 {
