@@ -23,7 +23,8 @@ namespace ElneTix
     /// </summary>
     public partial class MainForm : Form
     {
-        private static readonly string[] ScenarioProfileIds = { "default_ai", "default_performance", "default_balanced", "default_silent", "default_battery", "default_fullblast" };
+        private static readonly string[] ScenarioProfileIds = { "default_ai", "default_performance", "default_balanced", "default_silent", "default_battery", "default_fullblast", "default_berserk" };
+        private static readonly Lazy<bool> BerserkModelAllowed = new Lazy<bool>(() => IsBerserkModelAllowed(GetSystemModel(), ReadBaseBoardProduct()));
         private static List<GpuDeviceInfo> _gpuDeviceCache;
         private static int _gpuModeUefiCache = -1;
         private static bool? _amdProcessorPlatformCache;
@@ -32,9 +33,6 @@ namespace ElneTix
         private string _fanCalibrationStatus = "idle";
         private string _fanCalibrationMessage = string.Empty;
         private DateTime _fanCalibrationStartedUtc = DateTime.MinValue;
-        private bool _touchpadEnabled = true;
-
-        // ---- system identity ----
 
         private static string GetSystemManufacturer()
         {
@@ -75,8 +73,6 @@ namespace ElneTix
             return !string.IsNullOrEmpty(text) && values != null && values.Any(value => ContainsText(text, value));
         }
 
-        // ---- WMI values ----
-
         private static long WmiLong(ManagementObject item, string property)
         {
             return WmiNullableLong(item, property) ?? 0;
@@ -114,8 +110,6 @@ namespace ElneTix
             }
         }
 
-        // ---- scenario profiles ----
-
         private static string NormalizeScenarioProfileId(string profileId)
         {
             string id = (profileId ?? string.Empty).Trim().ToLowerInvariant();
@@ -144,6 +138,7 @@ namespace ElneTix
                 case "default_silent": return new MsiScenarioModeTarget { profileId = "default_silent", shiftMode = 0xC1, silenceMode = true };
                 case "default_fullblast": return new MsiScenarioModeTarget { profileId = "default_fullblast", shiftMode = 0xC4, fullBlast = true };
                 case "default_balanced": return new MsiScenarioModeTarget { profileId = "default_balanced", shiftMode = 0xC1 };
+                case "default_berserk": return BerserkModelAllowed.Value ? new MsiScenarioModeTarget { profileId = "default_berserk", shiftMode = 0xC5 } : null;
                 default: return null;
             }
         }
@@ -158,6 +153,7 @@ namespace ElneTix
                 case "default_silent": return "静音";
                 case "default_battery": return "超级电池";
                 case "default_fullblast": return "狂暴散热";
+                case "default_berserk": return "狂暴模式";
                 default: return "未知";
             }
         }
@@ -178,9 +174,9 @@ namespace ElneTix
 
         private object BuildDefaultProfiles()
         {
-            return ScenarioProfileIds.Select(id =>
+            return ScenarioProfileIds.Select(ResolveScenarioTarget).Where(target => target != null).Select(target =>
             {
-                var target = ResolveScenarioTarget(id);
+                string id = target.profileId;
                 return new { id, name = GetScenarioProfileName(id), shiftMode = target.shiftMode, silenceMode = target.silenceMode, fullBlast = target.fullBlast };
             }).ToList();
         }
@@ -188,7 +184,18 @@ namespace ElneTix
         private object BuildAiScenarioProfile()
         {
             var target = ResolveScenarioTarget("default_ai");
-            return new { id = target.profileId, name = GetScenarioProfileName(target.profileId), shiftMode = target.shiftMode, available = _ec != null || _dataCommands != null };
+            return new { id = target.profileId, name = GetScenarioProfileName(target.profileId), shiftMode = target.shiftMode, available = new MsiScenarioModeController(_dataCommands).ReadCurrentState(_ec).shiftSource != "unavailable" };
+        }
+
+        /// <summary>
+        /// Berserk is offered on the whitelisted and ODVP-verified models: a product name matches the
+        /// system model, a bare number the model code in the baseboard product (MS-2632).
+        /// </summary>
+        private static bool IsBerserkModelAllowed(string model, string baseBoardProduct)
+        {
+            return MsiCenterBerserkModelWhitelist.Concat(MsiCenterBerserkVerifiedOdvpModels).Any(entry => entry.All(char.IsDigit)
+                ? ContainsText(baseBoardProduct, entry)
+                : string.Equals(entry, (model ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Writes the profile, sets Cooler Boost to match, reads it back and remembers it.</summary>
@@ -238,8 +245,6 @@ namespace ElneTix
             }
         }
 
-        // ---- Cooler Boost and fan mode ----
-
         private object ReadFullBlastState()
         {
             var controller = new MsiCoolerBoostController(_dataCommands, () => _ec);
@@ -286,8 +291,6 @@ namespace ElneTix
         {
             _dashboardMonitorView = string.IsNullOrWhiteSpace(view) ? "overview" : view.Trim();
         }
-
-        // ---- fan curves ----
 
         /// <summary>
         /// JSON {fan, temps[7] or thresholds[6], speeds[7], offsets[6]}; written through ThermalInfo
@@ -454,8 +457,6 @@ namespace ElneTix
             }
         }
 
-        // ---- fan calibration ----
-
         /// <summary>
         /// Turns Cooler Boost on for 30 s, samples both fans' RPM every 500 ms, and keeps the median
         /// of the plausible samples as each fan's full-speed reference.
@@ -575,8 +576,6 @@ namespace ElneTix
 
             return GetFanCalibrationStatus();
         }
-
-        // ---- GPU mode ----
 
         private object BuildPrimeState()
         {
@@ -713,8 +712,6 @@ namespace ElneTix
             return deviceType.StartsWith("steelseries", StringComparison.Ordinal);
         }
 
-        // ---- Windows power mode ----
-
         private object BuildSystemEfficiencyModeState()
         {
             string powerSource = GetCurrentSystemPowerSource();
@@ -733,8 +730,6 @@ namespace ElneTix
             };
         }
 
-        // ---- device settings ----
-
         private object BuildDeviceSettings()
         {
             var chargeController = new MsiWmiAcpiBatteryChargeController();
@@ -752,7 +747,7 @@ namespace ElneTix
                 winFnSwap = _ec != null && _ec.GetWinFnSwap(),
                 batteryChargeLimit = chargeLimit >= 0 ? (int?)chargeLimit : null,
                 keyboardBacklight = backlightRead ? (int?)backlight : null,
-                touchpadEnabled = _touchpadEnabled,
+                touchpadEnabled = ReadTouchpadEnabled(),
                 message = _ec == null ? "EC 未连接，设备设置不可用。" : FirstNonEmpty(chargeController.LastError)
             };
         }
@@ -797,24 +792,32 @@ namespace ElneTix
         /// </summary>
         private bool SetTouchpadEnabled(bool enabled, bool fromUi)
         {
-            var device = QueryWmi("SELECT Name, PNPDeviceID FROM Win32_PnPEntity WHERE PNPClass = 'HIDClass' OR PNPClass = 'Mouse'")
-                .FirstOrDefault(item => ContainsAny((WmiString(item, "Name") ?? string.Empty).ToLowerInvariant(), DirectTouchpadDeviceNameHints));
+            var device = FindTouchpadDevice();
             if (device == null)
             {
                 return false;
             }
 
             bool ok = RunHiddenProcess("pnputil.exe", (enabled ? "/enable-device \"" : "/disable-device \"") + WmiString(device, "PNPDeviceID") + "\"", 15000) == 0;
-            if (ok)
+            if (ok && !fromUi)
             {
-                _touchpadEnabled = enabled;
-                if (!fromUi)
-                {
-                    ShowOsdStatus("触摸板", enabled ? "已开启" : "已关闭", "touchpad", enabled);
-                }
+                ShowOsdStatus("触摸板", enabled ? "已开启" : "已关闭", "touchpad", enabled);
             }
 
             return ok;
+        }
+
+        private static ManagementObject FindTouchpadDevice()
+        {
+            return QueryWmi("SELECT Name, PNPDeviceID, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE PNPClass = 'HIDClass' OR PNPClass = 'Mouse'")
+                .FirstOrDefault(item => ContainsAny((WmiString(item, "Name") ?? string.Empty).ToLowerInvariant(), DirectTouchpadDeviceNameHints));
+        }
+
+        /// <summary>A disabled device reports ConfigManagerErrorCode 22; null when no touchpad is found.</summary>
+        private static bool? ReadTouchpadEnabled()
+        {
+            var device = FindTouchpadDevice();
+            return device == null ? (bool?)null : WmiLong(device, "ConfigManagerErrorCode") != 22;
         }
 
         private static int RunHiddenProcess(string fileName, string arguments, int timeoutMs)

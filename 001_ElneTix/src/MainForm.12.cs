@@ -35,11 +35,8 @@ namespace ElneTix
         private bool _shellGammaResetWatcherStarted;
         private DateTime _lastKeyboardLockOsdUtc = DateTime.MinValue;
         private DateTime _lastMsiCenterOsdEventUtc = DateTime.MinValue;
-        private string _lastMsiCenterOsdEventKey;
         private Form _osdWindow;
         private System.Windows.Forms.Timer _osdHideTimer;
-
-        // ---- monitor push ----
 
         /// <summary>
         /// One sample off the UI thread: EC and ThermalInfo temperatures and fans, CPU frequency
@@ -79,24 +76,26 @@ namespace ElneTix
             double? cpuFrequency = ResolveCpuFrequencyGhz(cpuSensors, ipf);
             double? cpuPower = ResolveCpuPowerWatts(cpuSensors, ipf);
             GpuTelemetry gpu = tray ? null : _gpuOverclock.GetTelemetry(0);
+            int cpuFanRpm = SelectFanRpmValue(snapshot?.CpuFanRpm ?? 0, thermalInfo?.CpuFanRpm);
+            int gpuFanRpm = SelectFanRpmValue(snapshot?.GpuFanRpm ?? 0, thermalInfo?.GpuFanRpm);
             var fans = new
             {
-                cpuFanRpm = SelectFanRpmValue(snapshot?.CpuFanRpm ?? 0, thermalInfo?.CpuFanRpm),
-                gpuFanRpm = SelectFanRpmValue(snapshot?.GpuFanRpm ?? 0, thermalInfo?.GpuFanRpm),
-                cpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.CpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.CpuFanSpeedPercent),
-                gpuFanPercent = NormalizePlatformFanPercent(thermalInfo?.GpuFanPercent) ?? NormalizePlatformFanPercent(snapshot?.GpuFanSpeedPercent)
+                cpuFanRpm,
+                gpuFanRpm,
+                cpuFanPercent = ResolveFanPercent(thermalInfo?.CpuFanPercent, snapshot?.CpuFanSpeedPercent, cpuFanRpm, _cpuFanRpmRef, out _lastCpuFanPercentSource),
+                gpuFanPercent = ResolveFanPercent(thermalInfo?.GpuFanPercent, snapshot?.GpuFanSpeedPercent, gpuFanRpm, _gpuFanRpmRef, out _lastGpuFanPercentSource)
             };
             lock (_monitoringLock)
             {
                 var now = DateTime.UtcNow;
                 _monitoringTelemetry.CpuFrequencyGhz = cpuFrequency;
-                _monitoringTelemetry.CpuFrequencySource = _lastActualCpuFrequencyGhz.HasValue ? "PerformanceCounter" : _lastSensorCpuFrequencyGhz.HasValue ? "LibreHardwareMonitor" : _lastIpfCpuFrequencyGhz.HasValue ? "IPF" : "WMI";
+                _monitoringTelemetry.CpuFrequencySource = _lastSensorCpuFrequencyGhz.HasValue ? "LibreHardwareMonitor" : _lastIpfCpuFrequencyGhz.HasValue ? "IPF" : cpuFrequency.HasValue ? "PerformanceCounter" : null;
                 _monitoringTelemetry.CpuFrequencyUpdatedUtc = now;
                 _monitoringTelemetry.CpuPowerWatts = cpuPower;
                 _monitoringTelemetry.CpuPowerSource = _lastCpuPowerSource;
                 _monitoringTelemetry.CpuPowerUpdatedUtc = now;
                 _monitoringTelemetry.GpuFrequencyGhz = MhzToGhz(gpu?.coreClock);
-                _monitoringTelemetry.GpuFrequencySource = gpu?.powerSource;
+                _monitoringTelemetry.GpuFrequencySource = gpu?.coreClock != null ? "NVIDIA driver" : null;
                 _monitoringTelemetry.GpuFrequencyUpdatedUtc = gpu == null ? _monitoringTelemetry.GpuFrequencyUpdatedUtc : now;
                 _monitoringTelemetry.GpuPowerWatts = gpu?.powerDraw;
                 _monitoringTelemetry.GpuPowerSource = gpu?.powerSource;
@@ -123,7 +122,21 @@ namespace ElneTix
             };
             WriteTelemetryDiagnostics(cpuSensors, thermalInfo, gpu, ipf, cpuFrequency, cpuPower, gpu?.powerDraw);
             WriteMonitorPushDiagnostics(snapshot, cpuSensors, thermalInfo, gpu, ipf, cpuPower, gpu?.powerDraw, fans);
+            WriteFanDiagnostics(snapshot, thermalInfo, gpu, fans.cpuFanPercent, fans.gpuFanPercent);
             return JsonSerializer.Serialize(push, MonitorPushJsonOptions);
+        }
+
+        /// <summary>
+        /// ThermalInfo's fan percent, then the EC's unless it is suspiciously low for the RPM, then
+        /// the RPM against the calibrated full-speed reference.
+        /// </summary>
+        private static double? ResolveFanPercent(int? thermalInfoPercent, int? ecPercent, int rpm, double? rpmRef, out string source)
+        {
+            int? thermalInfo = NormalizePlatformFanPercent(thermalInfoPercent);
+            int? ec = ecPercent.HasValue && !IsSuspiciousLowFanPercent(ecPercent.Value, rpm) ? NormalizePlatformFanPercent(ecPercent) : null;
+            double? percent = thermalInfo ?? ec ?? EstimateFanPercentFromRpmRef(rpm, rpmRef);
+            source = thermalInfo.HasValue ? "ThermalInfo" : ec.HasValue ? "EC" : percent.HasValue ? "RpmRef" : null;
+            return percent;
         }
 
         /// <summary>Package power: the sensor library, then IPF, then the MSR energy counter, then WMI.</summary>
@@ -176,8 +189,6 @@ namespace ElneTix
             return mhz.HasValue && mhz.Value > 0 ? Math.Round(mhz.Value / 1000.0, 2) : (double?)null;
         }
 
-        // ---- extended sensor layout ----
-
         private static ExtendedSensorLayoutInfo BuildExtendedSensorLayoutInfo()
         {
             string model = (GetSystemModel() ?? string.Empty).Trim().ToUpperInvariant();
@@ -212,8 +223,6 @@ namespace ElneTix
             return map;
         }
 
-        // ---- OSD and shortcuts ----
-
         private static MsiCenterOsdEventDescriptor MsiCenterOsdEvent(string key, MsiCenterOsdWmiEventCode code, string englishName, string chineseName)
         {
             return new MsiCenterOsdEventDescriptor { Key = key, Code = code, Source = "MSI_Event", EnglishName = englishName, ChineseName = chineseName };
@@ -241,11 +250,10 @@ namespace ElneTix
             {
                 if (_osdWindow == null || _osdWindow.IsDisposed)
                 {
-                    _osdWindow = new Form
+                    _osdWindow = new OsdForm
                     {
                         FormBorderStyle = FormBorderStyle.None,
                         ShowInTaskbar = false,
-                        TopMost = true,
                         StartPosition = FormStartPosition.Manual,
                         Size = new Size(280, 72),
                         BackColor = Color.FromArgb(32, 32, 32),
@@ -266,18 +274,43 @@ namespace ElneTix
             });
         }
 
-        /// <summary>Reads the lock state after each retry delay, so the OSD shows the state Windows settled on.</summary>
+        /// <summary>The OSD window: top-most, and shown without taking the focus from the window in front.</summary>
+        private sealed class OsdForm : Form
+        {
+            protected override bool ShowWithoutActivation => true;
+
+            protected override CreateParams CreateParams
+            {
+                get
+                {
+                    var createParams = base.CreateParams;
+                    // WS_EX_TOPMOST | WS_EX_NOACTIVATE
+                    createParams.ExStyle |= 0x00000008 | 0x08000000;
+                    return createParams;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the lock state and shows it after each retry delay, so the OSD ends on the state
+        /// Windows settled on; a later lock key press takes over.
+        /// </summary>
         private void QueueLockKeyOsdCheck(Keys key)
         {
+            DateTime pressedUtc = _lastKeyboardLockOsdUtc;
             Task.Run(() =>
             {
                 foreach (int delay in LockKeyOsdRetryDelaysMs)
                 {
                     Thread.Sleep(delay);
-                }
+                    if (_lastKeyboardLockOsdUtc != pressedUtc)
+                    {
+                        return;
+                    }
 
-                bool on = Control.IsKeyLocked(key);
-                ShowOsdStatus(key == Keys.Capital ? "Caps Lock" : "Num Lock", on ? "开启" : "关闭", "lock", on);
+                    bool on = Control.IsKeyLocked(key);
+                    ShowOsdStatus(key == Keys.Capital ? "Caps Lock" : "Num Lock", on ? "开启" : "关闭", "lock", on);
+                }
             });
         }
 
@@ -316,7 +349,6 @@ namespace ElneTix
             var descriptor = MsiCenterOsdEventDescriptors.FirstOrDefault(item => item.Code.HasValue && codes.Contains((int)item.Code.Value));
             if (descriptor != null)
             {
-                _lastMsiCenterOsdEventKey = descriptor.Key;
                 _lastMsiCenterOsdEventUtc = DateTime.UtcNow;
                 WriteShortcutDiagnostics("MSI Center OSD event: " + descriptor.Key);
             }
@@ -328,6 +360,12 @@ namespace ElneTix
         /// </summary>
         private void TryHandleOfficialShortcutOsdFromMsiHotkeyEvent(ManagementBaseObject newEvent)
         {
+            // Events of the catch-all WMIEvent query count only by the marker check.
+            if (!_trustedMsiHotkeyEventClasses.Contains(GetWmiEventClassName(newEvent)) && !ContainsAny(BuildWmiEventDescriptor(newEvent), MsiHotkeyEventMarkers))
+            {
+                return;
+            }
+
             if (IsMsiTouchpadHotkeyEvent(newEvent))
             {
                 TriggerShortcutAction("touchpad");
@@ -357,7 +395,13 @@ namespace ElneTix
             switch (action)
             {
                 case "touchpad":
-                    SetTouchpadEnabled(!_touchpadEnabled, false);
+                    SetTouchpadEnabled(ReadTouchpadEnabled() == false, false);
+                    break;
+                case "keyboardBacklightFirmware":
+                    // The firmware steps the level itself; the lighting controller learns it was changed outside.
+                    _keyboardLighting.MarkExternalBrightnessChanged();
+                    bool levelRead = TryReadKeyboardBacklightLevel(out int level);
+                    ShowOsdStatus("键盘亮度", levelRead ? level + " 档" : "已切换", "backlight", level > 0);
                     break;
                 case "fanMode":
                     var current = new MsiCoolerBoostController(_dataCommands, () => _ec).GetFullBlast();
@@ -375,8 +419,6 @@ namespace ElneTix
                     break;
             }
         }
-
-        // ---- display colour profile in this process ----
 
         private void ReapplyDisplayColorProfileGuarded(bool force)
         {
@@ -431,8 +473,6 @@ namespace ElneTix
                 _shellGammaResetWatcherStarted = false;
             }
         }
-
-        // ---- hardware information rows ----
 
         private static object Row(string label, string value)
         {
@@ -524,8 +564,6 @@ namespace ElneTix
                 .ToArray();
         }
 
-        // ---- diagnostics ----
-
         private object BuildHardwareDebugDiagnostics()
         {
             var report = new HardwareChannelDiagnosticCollector().Collect(0, false);
@@ -540,7 +578,7 @@ namespace ElneTix
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ElneTix", "Diagnostics");
                 Directory.CreateDirectory(folder);
                 string hardware = new HardwareChannelDiagnosticCollector().WriteReport(folder, 0, false);
-                string scenario = new ScenarioModeDiagnosticCollector(() => _ec, _dataCommands).WriteReport(folder);
+                string scenario = new ScenarioModeDiagnosticCollector().WriteReport(folder);
                 return new { success = true, folder, files = new[] { hardware, scenario }, message = "诊断报告已生成。" };
             }
             catch (Exception ex)
@@ -567,8 +605,6 @@ namespace ElneTix
                 updatedUtc = snapshot.UpdatedUtc
             };
         }
-
-        // ---- drivers ----
 
         private object BuildMsiSupportTarget()
         {

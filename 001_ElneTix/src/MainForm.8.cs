@@ -309,6 +309,11 @@ namespace ElneTix
                     // The success flag reflects only whether the elevated restart was started; the
                     // message text is the same either way.
                     var restarted = Program.RestartAsAdministrator();
+                    if (restarted)
+                    {
+                        ForceExitFromTitlebar();
+                    }
+
                     return JsonSerializer.Serialize(new { success = restarted, message = "正在以管理员权限重启..." });
                 case "generateDiagnosticReport":
                     return JsonSerializer.Serialize(GenerateDiagnosticReport());

@@ -548,7 +548,8 @@ namespace ElneTix
                     {
                         WriteShortcutDiagnostics(
                             $"Keyboard hook matched touchpad shortcut: vk=0x{info.vkCode:X2} scan=0x{info.scanCode:X2}");
-                        TriggerShortcutAction("touchpad");
+                        // The device scan and pnputil run off the hook, which Windows drops when it runs too long.
+                        System.Threading.Tasks.Task.Run(() => TriggerShortcutAction("touchpad"));
                     }
                     else
                     {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Security.Principal;
 using System.Windows.Forms;
 using ElneTix.Core;
@@ -11,7 +10,6 @@ namespace ElneTix
 {
     internal static class Program
     {
-        private static readonly string[] StartHiddenSwitches = { "--background", "/background", "--minimized", "/minimized" };
         private static SingleInstanceGuard _instanceGuard;
 
         /// <summary>
@@ -54,7 +52,7 @@ namespace ElneTix
                 // its window procedure; that is logged and the window keeps running.
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (sender, e) => Logger.LogWarning(e.Exception, "UI thread exception");
-                Application.Run(new MainForm(ShouldStartHidden(args)));
+                Application.Run(new MainForm(SingleInstanceGuard.ShouldStartHidden(args)));
                 return 0;
             }
             catch (Exception ex)
@@ -68,11 +66,6 @@ namespace ElneTix
                 _instanceGuard?.Dispose();
                 _instanceGuard = null;
             }
-        }
-
-        internal static bool ShouldStartHidden(string[] args)
-        {
-            return args != null && args.Any(arg => StartHiddenSwitches.Contains(arg, StringComparer.OrdinalIgnoreCase));
         }
 
         public static bool IsRunningAsAdministrator()

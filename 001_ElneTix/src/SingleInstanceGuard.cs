@@ -78,7 +78,7 @@ internal sealed class SingleInstanceGuard : IDisposable
         return ShowExistingMainWindowMessage != 0 && message == ShowExistingMainWindowMessage;
     }
 
-    private static bool ShouldStartHidden(string[] args)
+    internal static bool ShouldStartHidden(string[] args)
     {
         if (args == null)
         {

@@ -49,6 +49,27 @@ namespace ElneTix.Tests
         }
 
         [Fact]
+        public void MonitorTick_WithoutAPlatformFanPercent_EstimatesItFromTheCalibratedReference()
+        {
+            var ec = new FakeEc();
+            ec.Set(0xC8, 0x09, 0xC4);
+            Field("_ec", ec);
+            Field("_parser", new EcDataParser(ec));
+            Field("_cpuFanRpmRef", 5000.0);
+
+            using (var doc = JsonDocument.Parse(_form.BuildMonitorPushMessage(true)))
+            {
+                Assert.Equal(2500, doc.RootElement.GetProperty("cpuFanRpm").GetInt32());
+                Assert.Equal(50.0, doc.RootElement.GetProperty("cpuFanPercent").GetDouble());
+                // A stopped GPU fan's 0% from the EC is plausible and kept.
+                Assert.Equal(0.0, doc.RootElement.GetProperty("gpuFanPercent").GetDouble());
+            }
+
+            Assert.Equal("RpmRef", Field("_lastCpuFanPercentSource"));
+            Assert.Equal("EC", Field("_lastGpuFanPercentSource"));
+        }
+
+        [Fact]
         public void FanCalibration_TakesTheMedianOfTheSamples_OrReportsTheCancel()
         {
             Assert.False(Call("startFanCalibration").GetProperty("success").GetBoolean());
@@ -114,6 +135,22 @@ namespace ElneTix.Tests
             {
                 Assert.True(File.Exists(file));
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void DiagnosticReport_LeavesTheWindowsEcConnected()
+        {
+            var ec = new FakeEc();
+            Field("_ec", ec);
+
+            var report = Call("generateDiagnosticReport");
+
+            Assert.True(report.GetProperty("success").GetBoolean());
+            Assert.False(ec.Disposed);
+            foreach (var file in report.GetProperty("files").EnumerateArray())
+            {
+                File.Delete(file.GetString());
             }
         }
 

@@ -13,7 +13,9 @@ namespace ElneTix.Tests
         public readonly HashSet<int> FailingRegisters = new HashSet<int>();
         public readonly List<KeyValuePair<int, byte>> Writes = new List<KeyValuePair<int, byte>>();
 
-        public bool IsConnected => true;
+        public bool Disposed;
+
+        public bool IsConnected => !Disposed;
         public string LastError => string.Empty;
 
         public void Set(byte start, params byte[] values)
@@ -69,6 +71,6 @@ namespace ElneTix.Tests
         public bool SetFullBlast(bool enable) => false;
         public int GetGpuMode() => 0;
         public bool SetGpuMode(int mode) => false;
-        public void Dispose() { }
+        public void Dispose() => Disposed = true;
     }
 }

@@ -110,6 +110,16 @@ namespace ElneTix.Tests
         }
 
         [Fact]
+        public void Berserk_IsOfferedOnlyOnAllowedModels()
+        {
+            Assert.True((bool)Invoke("IsBerserkModelAllowed", "raider 18 hx a2wj", ""));
+            Assert.True((bool)Invoke("IsBerserkModelAllowed", "Unnamed", "MS-2651"));
+            Assert.False((bool)Invoke("IsBerserkModelAllowed", "Katana 17 B13VFK", "MS-17L5"));
+            Assert.DoesNotContain(Call("getProfiles").EnumerateArray(), profile => profile.GetProperty("id").GetString() == "default_berserk");
+            Assert.Equal("未知的情景模式：default_berserk", Call("setTempProfileById", "[\"default_berserk\"]").GetProperty("message").GetString());
+        }
+
+        [Fact]
         public void BatteryFallbackRule_KeepsZeroOnlyWhenNoSourceHasAReading()
         {
             Assert.Equal(850, (int?)Invoke("SelectFirstNonZero", new object[] { new int?[] { null, 0, 850, 900 } }));

@@ -60,6 +60,27 @@ namespace ElneTix.Tests
         }
 
         [Fact]
+        public void HiddenStart_ThenShownFromTheTray_RunsStartUpOnce()
+        {
+            var started = typeof(MainForm).GetField("_hardwareInitialization", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            using (var form = new MainForm(true))
+            {
+                form.Visible = true;
+                Assert.False(form.Visible);
+                object firstStart = started.GetValue(form);
+                Assert.NotNull(firstStart);
+
+                form.Show();
+                Application.DoEvents();
+
+                Assert.True(form.Visible);
+                Assert.Same(firstStart, started.GetValue(form));
+                Call(form, "forceClose");
+                Application.DoEvents();
+            }
+        }
+
+        [Fact]
         public void Close_GoesToTheTrayOnlyWhileCloseToTrayIsOn()
         {
             File.Delete(SettingsPath("app-behavior.json"));
@@ -110,7 +131,8 @@ namespace ElneTix.Tests
         {
             using (var form = new MainForm(false))
             {
-                Assert.Equal("light", Call(form, "getWindowsTheme").GetProperty("theme").GetString());
+                // No theme values in this machine's registry: dark, as IsWindowsDarkTheme's rule says.
+                Assert.Equal("dark", Call(form, "getWindowsTheme").GetProperty("theme").GetString());
                 Assert.True(Call(form, "setNativeWindowTheme", "[\"dark\"]").GetBoolean());
                 Assert.Equal("dark", Call(form, "getWindowsTheme").GetProperty("nativeTheme").GetString());
                 Assert.True(Call(form, "setLanguage", "[\"en-US\"]").GetBoolean());
