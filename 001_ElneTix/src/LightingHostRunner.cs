@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using ElneTix.Core;
@@ -157,6 +158,7 @@ namespace ElneTix
                     reloadEvent.Reset();
                     // Apply the saved lighting once before waiting for signals.
                     ResumeLighting(lighting);
+                    StartReactiveKeyHook(lighting);
 
                     WaitHandle[] waitHandles = new WaitHandle[] { stopEvent, reloadEvent };
 
@@ -235,6 +237,60 @@ namespace ElneTix
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// A reactive layer needs the key presses: the low-level keyboard hook MainForm uses feeds
+        /// the controller while the helper runs, from a thread of its own with a message loop.
+        /// </summary>
+        private static void StartReactiveKeyHook(MsiKeyboardLightingController lighting)
+        {
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    MainForm.LowLevelKeyboardProc proc = (nCode, wParam, lParam) => HandleReactiveKey(lighting, nCode, wParam, lParam);
+                    if (MainForm.SetWindowsHookEx(MainForm.WhKeyboardLl, proc, MainForm.GetModuleHandle(null), 0) == IntPtr.Zero)
+                    {
+                        MsiKeyboardLightingController.AppendLightingRuntimeLog("Lighting host keyboard hook was not installed: Win32Error=" + Marshal.GetLastWin32Error());
+                        return;
+                    }
+
+                    Application.Run();
+                    GC.KeepAlive(proc);
+                }
+                catch (Exception ex)
+                {
+                    MsiKeyboardLightingController.AppendLightingRuntimeLog("Lighting host keyboard hook is not available.", ex);
+                }
+            })
+            { IsBackground = true, Name = "Lighting host keyboard hook" };
+            thread.Start();
+        }
+
+        private static IntPtr HandleReactiveKey(MsiKeyboardLightingController lighting, int nCode, IntPtr wParam, IntPtr lParam)
+        {
+            try
+            {
+                if (nCode == 0)
+                {
+                    var info = (KbdLlHookStruct)Marshal.PtrToStructure(lParam, typeof(KbdLlHookStruct));
+                    if (wParam == (IntPtr)MainForm.WmKeyDown || wParam == (IntPtr)0x0104)
+                    {
+                        lighting.HandleReactiveKeyDown(info.vkCode, info.scanCode);
+                    }
+                    else if (wParam == (IntPtr)MainForm.WmKeyUp || wParam == (IntPtr)MainForm.WmSysKeyUp)
+                    {
+                        lighting.HandleReactiveKeyUp(info.vkCode, info.scanCode);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MsiKeyboardLightingController.AppendLightingRuntimeLog("Lighting host key press was not handled.", ex);
+            }
+
+            return MainForm.CallNextHookEx(IntPtr.Zero, nCode, wParam, lParam);
         }
 
         private static void ResumeLighting(MsiKeyboardLightingController lighting)

@@ -706,10 +706,10 @@ namespace ElneTix
             return new MsiNbFoundationController(_dataCommands).GetCapabilities();
         }
 
-        private bool IsSteelSeriesKeyboardLightingDevice()
+        /// <summary>The SteelSeries types the controller writes to; steelseries-driver-required has no channel yet.</summary>
+        private static bool IsSteelSeriesKeyboardLightingDevice(string deviceType)
         {
-            string deviceType = _keyboardLighting.BuildState()?.deviceType ?? string.Empty;
-            return deviceType.StartsWith("steelseries", StringComparison.Ordinal);
+            return deviceType == "steelseries-native" || deviceType == "steelseries-fw-basic";
         }
 
         private object BuildSystemEfficiencyModeState()

@@ -75,16 +75,22 @@ namespace ElneTix
 
         private MsiKeyboardLightingController.LightingOperationResult ApplyKeyboardLighting(string lightingJson)
         {
-            // Preparation swallows its own errors, so the lighting apply always proceeds.
-            PrepareSteelSeriesKeyboardBacklightForLightingApply();
-            return _keyboardLighting.Apply(lightingJson);
+            var result = _keyboardLighting.Apply(lightingJson);
+            // The backlight is made visible only for the SteelSeries device the apply wrote to;
+            // preparation swallows its own errors.
+            if (result.success)
+            {
+                PrepareSteelSeriesKeyboardBacklightForLightingApply(result.state?.deviceType);
+            }
+
+            return result;
         }
 
-        private void PrepareSteelSeriesKeyboardBacklightForLightingApply()
+        private void PrepareSteelSeriesKeyboardBacklightForLightingApply(string deviceType)
         {
             try
             {
-                if (!IsSteelSeriesKeyboardLightingDevice())
+                if (!IsSteelSeriesKeyboardLightingDevice(deviceType))
                 {
                     return;
                 }

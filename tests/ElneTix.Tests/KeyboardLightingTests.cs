@@ -125,6 +125,82 @@ namespace ElneTix.Tests
             Assert.Equal(0x0C, reports[0][1]);
         }
 
+        private static object Device(string deviceType, ushort productId)
+        {
+            var device = Activator.CreateInstance(typeof(Controller).GetNestedType("HidDeviceInfo", BindingFlags.NonPublic));
+            device.GetType().GetProperty("DeviceType").SetValue(device, deviceType);
+            device.GetType().GetProperty("ProductId").SetValue(device, productId);
+            device.GetType().GetProperty("Path").SetValue(device, @"\\?\hid#vid_1038&pid_" + productId.ToString("x4"));
+            return device;
+        }
+
+        private static byte[] LitCodes(IDictionary frame)
+        {
+            return frame.Keys.Cast<byte>().Where(code => (byte)frame[code].GetType().GetProperty("R").GetValue(frame[code]) == 255).OrderBy(code => code).ToArray();
+        }
+
+        [Fact]
+        public void Klc071Layout_ZonesAndKeysGoThroughTheLayoutsOwnRowCodes()
+        {
+            var klc = Device("steelseries-fw-basic", 0x1122);
+            Controller.LightingApplyRequest Steady(string zone) => (Controller.LightingApplyRequest)Call(null, "NormalizeRequest", Parse("{\"effect\":\"steady\",\"color\":\"#FF0000\",\"brightness\":10,\"zone\":\"" + zone + "\"}"), "steelseries-native");
+
+            // Up above Down in the A row's last place; Left, Down, Right at the end of the bottom row.
+            Assert.Equal(new byte[] { 0x4C, 0x93, 0xB6, 0xB7 }, LitCodes((IDictionary)Call(null, "BuildSteelSeriesFrame", klc, Steady("arrows"), 0)));
+            Assert.Equal(new byte[] { 0x85 }, LitCodes((IDictionary)Call(null, "BuildSteelSeriesFrame", klc, Steady("a"), 0)));
+
+            var keys = Field(null, "SteelSeriesKlc071Keys");
+            byte? Key(uint virtualKey) => (byte?)Call(null, "ResolveLayoutHidCode", keys, (byte)Call(null, "MapVirtualKeyToHidCode", virtualKey, 0u));
+            // J is the KLC071's A-row key 0x8B, not 0x0D (F12) that shares J's USB code.
+            Assert.Equal((byte)0x8B, Key(0x4A));
+            // Keypad 7 (USB 0x5F) is not on the laptop's rows: nothing lights, though 0x5F is a Q-row code.
+            Assert.Null(Key(0x67));
+        }
+
+        [Fact]
+        public void AnimationLightbarFrame_CoversTheLogoAndFiveSegmentsAsAlcZones()
+        {
+            var request = (Controller.LightingApplyRequest)Call(null, "NormalizeRequest", Parse("{\"effect\":\"steady\",\"color\":\"#FF0000\",\"brightness\":10}"), "steelseries-native");
+
+            var frame = (IDictionary)Call(null, "BuildSteelSeriesLightbarFrame", request, 0);
+
+            Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5 }, LitCodes(frame));
+            Assert.Equal(6, frame.Count);
+        }
+
+        [Fact]
+        public void ResumeAfterTakeover_FollowsTheSavedStateAndTheOutsideBrightnessFlag()
+        {
+            void PretendDevice(Controller controller)
+            {
+                typeof(Controller).GetField("_cachedPreferredDevice", Any).SetValue(controller, Device("steelseries-native", 0x2062));
+                typeof(Controller).GetField("_cachedPreferredDeviceUtc", Any).SetValue(controller, DateTime.UtcNow);
+            }
+
+            using (var controller = new Controller())
+            {
+                PretendDevice(controller);
+                Call(controller, "PersistKnownLightingState", "steelseries-native", Parse("{\"effect\":\"steady\"}"));
+                Assert.True(controller.ShouldResumeLastKnownLightingOnStartup());
+
+                controller.MarkExternalBrightnessChanged();
+                Assert.False(controller.ShouldResumeLastKnownLightingOnStartup());
+            }
+
+            using (var next = new Controller())
+            {
+                PretendDevice(next);
+                Assert.False(next.ShouldResumeLastKnownLightingOnStartup());
+            }
+
+            using (var noDevice = new Controller())
+            {
+                Assert.False(noDevice.ShouldResumeLastKnownLightingOnStartup());
+            }
+
+            File.Delete((string)Call(null, "GetKnownLightingStatePath"));
+        }
+
         [Fact]
         public void KnownState_IsSavedAndLoadedBackByTheNextController()
         {

@@ -42,8 +42,6 @@ namespace ElneTix.Core
         private int _steelSeriesNativeAnimationGeneration;
         private Thread _steelSeriesNativeAnimationThread;
 
-        // ---- MSI reports: 64-byte reports with ID 0x02, byte 1 the command ----
-
         private static byte MapBasicEffect(string effect)
         {
             switch (NormalizeEffect(effect))
@@ -61,6 +59,7 @@ namespace ElneTix.Core
             }
         }
 
+        /// <summary>A 64-byte MSI report: ID 0x02, byte 1 the command.</summary>
         private static byte[] BuildMsiReport(byte command, params byte[] payload)
         {
             var report = new byte[MsiReportLength];
@@ -154,8 +153,7 @@ namespace ElneTix.Core
             return BuildMsiReport(command);
         }
 
-        // ---- SteelSeries KLC reports: 65 bytes, report ID 0, byte 1 the command ----
-
+        /// <summary>A 65-byte SteelSeries KLC IO report: report ID 0, byte 1 the command.</summary>
         private static byte[] BuildSteelSeriesIoReport(byte command, params byte[] payload)
         {
             var report = new byte[SteelSeriesNativeIoReportLength];
@@ -200,8 +198,6 @@ namespace ElneTix.Core
 
             return reports;
         }
-
-        // ---- SteelSeries write paths ----
 
         private static bool UsesSteelSeriesKlc071OutputProtocol(HidDeviceInfo device)
         {
@@ -342,17 +338,71 @@ namespace ElneTix.Core
             return new RgbColor { R = (byte)Math.Round(color.R * scale), G = (byte)Math.Round(color.G * scale), B = (byte)Math.Round(color.B * scale) };
         }
 
+        /// <summary>
+        /// KLC071-protocol devices take the frame as 0x03 key reports over one open handle; other
+        /// native devices get their channel initialized once per path, then the direct-write
+        /// reports as feature reports, or through the HID output IOCTL where those are refused.
+        /// </summary>
         private bool SendSteelSeriesFrame(HidDeviceInfo device, Dictionary<byte, RgbColor> frame)
         {
             lock (_steelSeriesNativeSendSync)
             {
                 if (UsesSteelSeriesKlc071OutputProtocol(device))
                 {
-                    return frame.All(entry => SendSteelSeriesNativeIoReport(device, BuildSteelSeriesIoReport(0x03, entry.Key, entry.Value.R, entry.Value.G, entry.Value.B)));
+                    return SendSteelSeriesKeyIoReports(device, frame);
                 }
 
-                return BuildSteelSeriesDirectWriteReports(frame).All(report => SendSteelSeriesNativeFeatureReport(device, report));
+                if (_steelSeriesNativeInitializedPath != device.Path)
+                {
+                    if (!SendSteelSeriesNativeIoReport(device, BuildSteelSeriesIoReport(0x0C, Enumerable.Repeat((byte)0xFF, SteelSeriesNativeInitBlockSize).ToArray())))
+                    {
+                        return false;
+                    }
+
+                    _steelSeriesNativeInitializedPath = device.Path;
+                }
+
+                return BuildSteelSeriesDirectWriteReports(frame).All(report => SendSteelSeriesNativeFeatureReport(device, report) || SendSteelSeriesNativeIoctlOutputReport(device, report));
             }
+        }
+
+        /// <summary>0x03 reports of up to SteelSeriesKlc071IoEntryMaxCount code + RGB entries, written over one open handle.</summary>
+        private static bool SendSteelSeriesKeyIoReports(HidDeviceInfo device, Dictionary<byte, RgbColor> frame)
+        {
+            if (device == null || string.IsNullOrWhiteSpace(device.Path))
+            {
+                return false;
+            }
+
+            using (var handle = OpenDevice(device.Path, GENERIC_READ | GENERIC_WRITE))
+            {
+                return frame
+                    .Select((entry, index) => new { entry, index })
+                    .GroupBy(item => item.index / SteelSeriesKlc071IoEntryMaxCount)
+                    .All(chunk => TrySendSteelSeriesKlc071SingleKeyIoReport(handle, BuildSteelSeriesIoReport(0x03, chunk.SelectMany(item => new[] { item.entry.Key, item.entry.Value.R, item.entry.Value.G, item.entry.Value.B }).ToArray())));
+            }
+        }
+
+        /// <summary>
+        /// The lightbar's ALC report zones (logo 0x8C, segments 0x8D-0x91) at frameIndex: the
+        /// captured Raider18 ALC track where there is one, else the pixels the keys' pattern gives
+        /// at the lightbar.
+        /// </summary>
+        private static Dictionary<byte, RgbColor> BuildSteelSeriesLightbarFrame(LightingApplyRequest request, int frameIndex)
+        {
+            var frame = BuildSteelSeriesFrame(null, request, frameIndex)
+                .Where(entry => entry.Key >= 0x8C && entry.Key <= 0x91)
+                .ToDictionary(entry => entry.Key, entry => entry.Value);
+            int speed = Clamp(request.speed ?? 5, 0, SteelSeriesDriverInstallThrottleMinutes);
+            foreach (byte code in frame.Keys.ToList())
+            {
+                if (TryBuildSteelSeriesRaider18GgCapturedAlcPresetColor(NormalizeEffect(request.effect), code, frameIndex, speed, out RgbColor color))
+                {
+                    frame[code] = ScaleColor(color, request.brightness ?? 8);
+                }
+            }
+
+            return frame.ToDictionary(entry => ResolveSteelSeriesAlcReportZoneId(entry.Key), entry => entry.Value);
         }
 
         /// <summary>
@@ -457,30 +507,28 @@ namespace ElneTix.Core
             }
 
             return SteelSeriesNativeZoneMap.TryGetValue(zone, out byte[] codes)
-                ? codes.Where(code => keys.Any(key => key.HidCode == code))
+                ? codes.Select(code => ResolveLayoutHidCode(keys, code)).Where(code => code.HasValue).Select(code => code.Value)
                 : new byte[0];
         }
 
+        /// <summary>
+        /// The code the captured tracks (native codes) are sampled at for a key: a KLC071 layout
+        /// key's identified native code, or 0, no key, when it is not identified.
+        /// </summary>
         private static byte ResolveSteelSeriesDynamicSampleHidCode(SteelSeriesNativeKey key)
         {
-            return key.HidCode;
+            if (!SteelSeriesKlc071KeyByHid.TryGetValue(key.HidCode, out var klcKey) || klcKey != key)
+            {
+                return key.HidCode;
+            }
+
+            return SteelSeriesNativeCodeByKlc071Code.TryGetValue(key.HidCode, out byte nativeCode) ? nativeCode : (byte)0;
         }
 
         /// <summary>ALC report zones: logo 0x8C is zone 0, lightbar segments 0x8D-0x91 zones 1-5.</summary>
         private static byte ResolveSteelSeriesAlcReportZoneId(byte hidCode)
         {
             return hidCode >= 0x8C && hidCode <= 0x91 ? (byte)(hidCode - 0x8C) : hidCode;
-        }
-
-        private static RgbColor LerpRgb(RgbColor from, RgbColor to, double amount)
-        {
-            amount = Math.Max(0.0, Math.Min(1.0, amount));
-            return new RgbColor
-            {
-                R = (byte)Math.Round(from.R + (to.R - from.R) * amount),
-                G = (byte)Math.Round(from.G + (to.G - from.G) * amount),
-                B = (byte)Math.Round(from.B + (to.B - from.B) * amount)
-            };
         }
 
         /// <summary>Two hue bands drifting across the keys at the speed.</summary>
@@ -491,8 +539,6 @@ namespace ElneTix.Core
             var second = HsvToRgb((ny * 120.0 + drift * 0.5 + 180.0 + pixelIndex % 7) % SteelSeriesNativeMaxY, 0.9, 1.0);
             return MixColor(first, second, 0.5 + 0.5 * Math.Sin((nx + frameIndex * 0.02) * Math.PI));
         }
-
-        // ---- native animation engine ----
 
         /// <summary>
         /// Sends a frame every SteelSeriesNativeFramePeriodMs on a background thread until stopped.
@@ -526,6 +572,7 @@ namespace ElneTix.Core
             while (true)
             {
                 HidDeviceInfo device;
+                HidDeviceInfo auxiliaryDevice;
                 LightingApplyRequest request;
                 long start;
                 lock (_sync)
@@ -536,13 +583,17 @@ namespace ElneTix.Core
                     }
 
                     device = _steelSeriesNativeAnimationDevice;
+                    auxiliaryDevice = _steelSeriesNativeAnimationAuxiliaryDevice;
                     request = _steelSeriesNativeAnimationRequest;
                     start = _steelSeriesNativeAnimationStartTimestamp;
                 }
 
                 double elapsedMs = (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency;
                 int frameIndex = (int)(elapsedMs / SteelSeriesNativeFramePeriodMs);
-                if (!SendSteelSeriesFrame(device, BuildSteelSeriesFrame(device, request, frameIndex)))
+                var frame = BuildSteelSeriesFrame(device, request, frameIndex);
+                DrawReactiveOverlays(device, frame);
+                if (!SendSteelSeriesFrame(device, frame)
+                    || (auxiliaryDevice != null && !SendSteelSeriesKeyIoReports(auxiliaryDevice, BuildSteelSeriesLightbarFrame(request, frameIndex))))
                 {
                     lock (_sync)
                     {
@@ -555,6 +606,18 @@ namespace ElneTix.Core
                 }
 
                 Thread.Sleep(SteelSeriesNativeFramePeriodMs);
+            }
+        }
+
+        /// <summary>Draws the reactive key flashes over a frame of the device the reactive layer runs on.</summary>
+        private void DrawReactiveOverlays(HidDeviceInfo device, Dictionary<byte, RgbColor> frame)
+        {
+            lock (_reactiveLightingSync)
+            {
+                if (_reactiveLightingRequest != null && _reactiveLightingDevice != null && _reactiveLightingDevice.Path == device.Path)
+                {
+                    ApplyReactiveOverlaysLocked(frame, ResolveSteelSeriesKeys(device), NormalizeReactiveMode(_reactiveLightingRequest.reactiveMode), Stopwatch.GetTimestamp());
+                }
             }
         }
 
@@ -608,8 +671,6 @@ namespace ElneTix.Core
                 _pendingSteelSeriesNativeAnimationOffsetMs = (int)Math.Max(0, Math.Min(int.MaxValue, phase.ElapsedMs));
             }
         }
-
-        // ---- recovery ----
 
         /// <summary>
         /// Enumerates again, reopens the ssps2 virtual device when its driver is there, and
@@ -673,35 +734,25 @@ namespace ElneTix.Core
             };
         }
 
-        // ---- reactive keys ----
-
         /// <summary>A key press from the keyboard hook lights its key on the reactive layer.</summary>
         public void HandleReactiveKeyDown(uint virtualKey, uint scanCode)
         {
-            byte? hid = MapVirtualKeyToHidCode(virtualKey, scanCode);
-            if (hid == null)
+            byte? nativeCode = MapVirtualKeyToHidCode(virtualKey, scanCode);
+            if (nativeCode == null)
             {
                 return;
             }
 
             lock (_reactiveLightingSync)
             {
-                if (_reactiveLightingDevice == null || _reactiveLightingRequest == null || !_reactiveHeldHidCodes.Add(hid.Value))
+                byte? hid = _reactiveLightingDevice == null ? null : ResolveLayoutHidCode(ResolveSteelSeriesKeys(_reactiveLightingDevice), nativeCode.Value);
+                if (hid == null || _reactiveLightingRequest == null || !_reactiveHeldHidCodes.Add(hid.Value))
                 {
                     return;
                 }
 
                 TryParseColor(NormalizeColor(_reactiveLightingRequest.reactiveColor, ReactiveFadeDefaultFlashColor), out RgbColor flash);
-                _reactiveFadeKeyGenerations[hid.Value] = _reactiveFadeKeyGenerations.TryGetValue(hid.Value, out int count) ? count + 1 : 1;
                 _reactiveFadeAnimationOverlays[hid.Value] = new ReactiveFadeAnimationOverlay { HidCode = hid.Value, StartTimestamp = Stopwatch.GetTimestamp(), Color = flash };
-                _reactiveAnimatingHidCodes.Add(hid.Value);
-                var key = ResolveSteelSeriesKeys(_reactiveLightingDevice).FirstOrDefault(item => item.HidCode == hid.Value);
-                if (key != null)
-                {
-                    _reactiveAnimatingLineRowByHid[hid.Value] = key.Y;
-                    _reactiveAnimatingLineRows.Add(key.Y);
-                }
-
                 EnsureReactiveRenderThreadLocked();
             }
         }
@@ -709,14 +760,20 @@ namespace ElneTix.Core
         /// <summary>Releasing a key starts its fade.</summary>
         public void HandleReactiveKeyUp(uint virtualKey, uint scanCode)
         {
-            byte? hid = MapVirtualKeyToHidCode(virtualKey, scanCode);
-            if (hid == null)
+            byte? nativeCode = MapVirtualKeyToHidCode(virtualKey, scanCode);
+            if (nativeCode == null)
             {
                 return;
             }
 
             lock (_reactiveLightingSync)
             {
+                byte? hid = _reactiveLightingDevice == null ? null : ResolveLayoutHidCode(ResolveSteelSeriesKeys(_reactiveLightingDevice), nativeCode.Value);
+                if (hid == null)
+                {
+                    return;
+                }
+
                 _reactiveHeldHidCodes.Remove(hid.Value);
                 if (_reactiveFadeAnimationOverlays.TryGetValue(hid.Value, out var overlay) && !overlay.Released)
                 {
@@ -740,7 +797,8 @@ namespace ElneTix.Core
 
         /// <summary>
         /// Renders the base request with the key overlays every ReactiveFadeFramePeriodMs until
-        /// every overlay has faded, then sends the plain base once more.
+        /// every overlay has faded, then sends the plain base once more. While a native animation
+        /// runs, its loop draws the overlays on its live frames instead.
         /// </summary>
         private void RunReactiveLighting(int generation)
         {
@@ -749,9 +807,15 @@ namespace ElneTix.Core
                 HidDeviceInfo device;
                 Dictionary<byte, RgbColor> frame;
                 bool finished;
+                bool animationRunning;
+                lock (_sync)
+                {
+                    animationRunning = _steelSeriesNativeAnimationDevice != null;
+                }
+
                 lock (_reactiveLightingSync)
                 {
-                    if (generation != _reactiveLightingGeneration || _reactiveLightingDevice == null || _reactiveLightingRequest == null)
+                    if (animationRunning || generation != _reactiveLightingGeneration || _reactiveLightingDevice == null || _reactiveLightingRequest == null)
                     {
                         _reactiveRenderThread = null;
                         return;
@@ -791,16 +855,6 @@ namespace ElneTix.Core
                 if (strength <= 0.0)
                 {
                     _reactiveFadeAnimationOverlays.Remove(overlay.HidCode);
-                    _reactiveAnimatingHidCodes.Remove(overlay.HidCode);
-                    if (_reactiveAnimatingLineRowByHid.TryGetValue(overlay.HidCode, out int row))
-                    {
-                        _reactiveAnimatingLineRowByHid.Remove(overlay.HidCode);
-                        if (!_reactiveAnimatingLineRowByHid.ContainsValue(row))
-                        {
-                            _reactiveAnimatingLineRows.Remove(row);
-                        }
-                    }
-
                     continue;
                 }
 
@@ -826,13 +880,16 @@ namespace ElneTix.Core
 
                     if (weight > 0.0 && frame.TryGetValue(key.HidCode, out RgbColor current))
                     {
-                        frame[key.HidCode] = LerpRgb(current, overlay.Color, weight * strength);
+                        frame[key.HidCode] = MixColor(current, overlay.Color, weight * strength);
                     }
                 }
             }
         }
 
-        /// <summary>Windows virtual-key codes to USB HID usage codes of the native layout.</summary>
+        /// <summary>
+        /// Windows virtual-key codes to the native layout's USB HID usage codes, as the zone map
+        /// gives them (Home and End share Page Up's and Page Down's).
+        /// </summary>
         private static byte? MapVirtualKeyToHidCode(uint virtualKey, uint scanCode)
         {
             if (virtualKey >= 0x41 && virtualKey <= 0x5A)
@@ -877,12 +934,11 @@ namespace ElneTix.Core
                 case 0x14: return 0x39;
                 case 0x2C: return 0x46;
                 case 0x91: return 0x47;
-                case 0x13: return 0x48;
                 case 0x2D: return 0x49;
-                case 0x24: return 0x4A;
+                case 0x24: return 0x4B;
                 case 0x21: return 0x4B;
                 case 0x2E: return 0x4C;
-                case 0x23: return 0x4D;
+                case 0x23: return 0x4E;
                 case 0x22: return 0x4E;
                 case 0x27: return 0x4F;
                 case 0x25: return 0x50;

@@ -481,33 +481,6 @@ namespace ElneTix.Core
             }
         }
 
-        private static string NormalizeSteelSeriesKlc071Transport(string transport)
-        {
-            // Only case and surrounding whitespace are folded here; underscores are not converted,
-            // so "single_key" falls through to "direct-raw".
-            var value = (transport ?? "").Trim().ToLowerInvariant();
-            if (value == "single" ||
-                value == "single-key" ||
-                value == "single-key-io" ||
-                value == "io-03" ||
-                value == "0b03")
-            {
-                return "single-key-io";
-            }
-            if (value == "raw-no-init" ||
-                value == "no-init" ||
-                value == "direct-raw-no-init")
-            {
-                return "raw-no-init";
-            }
-            if (value == "raw-restart" || value == "restart" || value == "direct-raw-restart")
-            {
-                return "raw-restart";
-            }
-            // Any unrecognised transport, including null, becomes "direct-raw".
-            return "direct-raw";
-        }
-
         private static string NormalizeEffect(string effect)
         {
             // Unlike the layer and zone helpers, underscores are not replaced with dashes here, so

@@ -493,7 +493,7 @@ public sealed partial class MsiKeyboardLightingController : IDisposable
             var amount = position - Math.Floor(position);
             var colorA = ReadGgCapturedFrameColor(frames, frameA, hidIndex);
             var colorB = ReadGgCapturedFrameColor(frames, frameB, hidIndex);
-            color = LerpRgb(colorA, colorB, amount);
+            color = MixColor(colorA, colorB, amount);
             return true;
         }
 
@@ -748,7 +748,7 @@ public sealed partial class MsiKeyboardLightingController : IDisposable
             var amount = position - Math.Floor(position);
             var colorA = ReadGgRaider18CapturedFrameColor(frames, frameA, colorIndex, frameLength);
             var colorB = ReadGgRaider18CapturedFrameColor(frames, frameB, colorIndex, frameLength);
-            color = LerpRgb(colorA, colorB, amount);
+            color = MixColor(colorA, colorB, amount);
             return true;
         }
 

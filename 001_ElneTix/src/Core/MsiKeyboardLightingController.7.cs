@@ -1030,18 +1030,14 @@ namespace ElneTix.Core
                         : _reactiveLightingBaseRequest.Clone();
                 }
 
-                // The generation bump and the cleared overlay and key-tracking sets drop any
+                // The generation bump and the cleared overlays and held keys drop any
                 // in-progress fades or lines from the earlier session.
                 _reactiveLightingGeneration++;
                 _reactiveLightingDevice = CloneDevice(device);
                 _reactiveLightingRequest = request;
                 _reactiveLightingBaseRequest = candidateBase.Clone();
-                _reactiveFadeKeyGenerations.Clear();
                 _reactiveFadeAnimationOverlays.Clear();
                 _reactiveHeldHidCodes.Clear();
-                _reactiveAnimatingHidCodes.Clear();
-                _reactiveAnimatingLineRows.Clear();
-                _reactiveAnimatingLineRowByHid.Clear();
             }
 
             return true;
@@ -1067,12 +1063,8 @@ namespace ElneTix.Core
                 _reactiveLightingGeneration++;
                 _reactiveLightingDevice = null;
                 _reactiveLightingRequest = null;
-                _reactiveFadeKeyGenerations.Clear();
                 _reactiveFadeAnimationOverlays.Clear();
                 _reactiveHeldHidCodes.Clear();
-                _reactiveAnimatingHidCodes.Clear();
-                _reactiveAnimatingLineRows.Clear();
-                _reactiveAnimatingLineRowByHid.Clear();
             }
         }
 
@@ -1091,12 +1083,9 @@ namespace ElneTix.Core
                 }
 
                 // A new active scheme becomes the reactive base. Running animations are dropped,
-                // but held keys and fade generations are kept.
+                // but held keys are kept.
                 _reactiveLightingBaseRequest = activeRequest.Clone();
                 _reactiveFadeAnimationOverlays.Clear();
-                _reactiveAnimatingHidCodes.Clear();
-                _reactiveAnimatingLineRows.Clear();
-                _reactiveAnimatingLineRowByHid.Clear();
             }
         }
 

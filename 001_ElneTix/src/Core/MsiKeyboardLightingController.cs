@@ -41,12 +41,8 @@ namespace ElneTix.Core
         private DateTime _lastSteelSeriesDriverInstallAttemptUtc = DateTime.MinValue;
         private readonly object _idleLightingSync = new object();
         private readonly object _reactiveLightingSync = new object();
-        private readonly Dictionary<byte, int> _reactiveFadeKeyGenerations = new Dictionary<byte, int>();
         private readonly Dictionary<byte, ReactiveFadeAnimationOverlay> _reactiveFadeAnimationOverlays = new Dictionary<byte, ReactiveFadeAnimationOverlay>();
         private readonly HashSet<byte> _reactiveHeldHidCodes = new HashSet<byte>();
-        private readonly HashSet<byte> _reactiveAnimatingHidCodes = new HashSet<byte>();
-        private readonly HashSet<int> _reactiveAnimatingLineRows = new HashSet<int>();
-        private readonly Dictionary<byte, int> _reactiveAnimatingLineRowByHid = new Dictionary<byte, int>();
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
