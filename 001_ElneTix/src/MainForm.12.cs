@@ -361,7 +361,7 @@ namespace ElneTix
         private void TryHandleOfficialShortcutOsdFromMsiHotkeyEvent(ManagementBaseObject newEvent)
         {
             // Events of the catch-all WMIEvent query count only by the marker check.
-            if (!_trustedMsiHotkeyEventClasses.Contains(GetWmiEventClassName(newEvent)) && !ContainsAny(BuildWmiEventDescriptor(newEvent), MsiHotkeyEventMarkers))
+            if (!IsTrustedMsiHotkeyEvent(GetWmiEventClassName(newEvent), BuildWmiEventDescriptor(newEvent)))
             {
                 return;
             }
@@ -388,6 +388,12 @@ namespace ElneTix
             {
                 ShowOsdStatus(shortcut.Title, shortcut.Status, shortcut.Icon, true);
             }
+        }
+
+        /// <summary>An event counts when its class was registered from the candidate list, or its text holds a known marker.</summary>
+        private bool IsTrustedMsiHotkeyEvent(string eventClass, string descriptor)
+        {
+            return _trustedMsiHotkeyEventClasses.Contains(eventClass) || ContainsAny(descriptor, MsiHotkeyEventMarkers);
         }
 
         private void TriggerShortcutAction(string action)

@@ -737,8 +737,7 @@ namespace ElneTix
             // An event counts if its class was registered from the candidate list, or if its text
             // contains a known marker. Events arriving through the catch-all WMIEvent query reach
             // here only by the marker check.
-            var isMsiHotkeyEvent = _trustedMsiHotkeyEventClasses.Contains(eventClass) ||
-                ContainsAny(descriptor, MsiHotkeyEventMarkers);
+            var isMsiHotkeyEvent = IsTrustedMsiHotkeyEvent(eventClass, descriptor);
             if (!isMsiHotkeyEvent)
                 return false;
 
