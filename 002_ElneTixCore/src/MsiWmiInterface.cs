@@ -882,7 +882,7 @@ namespace ElneTix.Core
             if (percent < 50) percent = 50;
             if (percent > 100) percent = 100;
 
-            // The current value is read first so the bits above the low seven survive the write.
+            // The current value is read first so the bits above bit 7 survive the write.
             int currentValue = ReadEc(0xD7);
             if (currentValue < 0)
             {
@@ -895,9 +895,9 @@ namespace ElneTix.Core
         private static byte BuildBatteryChargeLimitWriteValue(int currentValue, byte percent)
         {
             int batteryLimitBits = currentValue & 0x7F;
-            // This replaces the low seven bits while keeping bit 7 as read. Example: current 0xD0
-            // and percent 60 give 0xD0 - 0x50 + 0x3C = 0xBC. If bit 7 was clear, it stays clear.
-            return (byte)(currentValue - batteryLimitBits + percent);
+            // This replaces the low seven bits and sets bit 7. Example: current 0xD0 and percent 60
+            // give 0xD0 - 0x50 + 0x3C = 0xBC.
+            return (byte)((currentValue - batteryLimitBits + percent) | 0x80);
         }
 
         // ==================== Win/Fn键交换 ====================

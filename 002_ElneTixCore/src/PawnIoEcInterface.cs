@@ -216,8 +216,8 @@ namespace ElneTix.Core
         }
 
         /// <summary>
-        /// The percentage is clamped to 50 through 100. Only the low seven bits are replaced, so
-        /// bit 0x80 keeps its current value. For example, reading 0xD0 and setting 80 writes 0xD0.
+        /// The percentage is clamped to 50 through 100. The low seven bits are replaced and bit 0x80
+        /// is set. For example, reading 0xD0 and setting 80 writes 0xD0.
         /// </summary>
         public bool SetBatteryChargeLimit(byte percent)
         {
@@ -227,7 +227,7 @@ namespace ElneTix.Core
             int value = ReadEc(0xD7);
             if (value < 0) return false;
 
-            byte newValue = (byte)((value & ~(0x7F)) | percent);
+            byte newValue = (byte)((value & ~(0x7F)) | percent | 0x80);
             return WriteEc(0xD7, newValue);
         }
 

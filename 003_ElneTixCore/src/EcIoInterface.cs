@@ -429,7 +429,7 @@ namespace ElneTix.Core
         /// </summary>
         public bool SetBatteryChargeLimit(byte percent)
         {
-            // Clamped to 50–100 before writing, so the value never disturbs bit 0x80.
+            // Clamped to 50–100 before writing, so the value fits the low seven bits.
             if (percent < 50) percent = 50;
             if (percent > 100) percent = 100;
             int currentValue = ReadEc(0xD7);
@@ -441,9 +441,9 @@ namespace ElneTix.Core
         private static byte BuildBatteryChargeLimitWriteValue(int currentValue, byte percent)
         {
             int currentLimit = currentValue & 0x7F;
-            // Keeps the high bit and replaces the low seven bits. Example: current 0xD0 (flag set,
+            // Sets the high bit and replaces the low seven bits. Example: current 0xD0 (flag set,
             // 80%) with percent 60 gives 0x80 + 60 = 0xBC.
-            return (byte)(currentValue - currentLimit + percent);
+            return (byte)((currentValue - currentLimit + percent) | 0x80);
         }
 
         /// <summary>

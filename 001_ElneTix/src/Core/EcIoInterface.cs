@@ -475,9 +475,9 @@ namespace ElneTix.Core
         {
             int percentBits = currentValue & 0x7F;
             // This keeps bits 7 and above and replaces the low 7 bits. For example, current 0xD0
-            // with percent 80 gives 0x80 + 80 = 0xD0. Bit 7 is not set here, so an off limit stays
-            // off.
-            return (byte)(currentValue - percentBits + percent);
+            // with percent 80 gives 0x80 + 80 = 0xD0. Bit 7 is always set here, so writing a limit
+            // also enables it.
+            return (byte)((currentValue - percentBits + percent) | 0x80);
         }
 
         /// <summary>
