@@ -79,7 +79,7 @@ namespace ElneTix.Core {
       /// </summary>
       private static NvapiApplyResult TryApplyFullPstates20Offsets(NvapiClient client, IntPtr gpu, NvapiPstates20Info info, int? coreOffset, int? memoryOffset) {
         string modifyReason;
-        if (!SetRequestedOffsets(ref info, coreOffset, memoryOffset, out modifyReason)) {
+        if (!SetRequestedOffsets(ref info, coreOffset, memoryOffset, out modifyReason) || !string.IsNullOrEmpty(modifyReason)) {
           return new NvapiApplyResult { available = true, success = false, message = modifyReason };
         }
         var setStatus = client._setPstates20(gpu, ref info);

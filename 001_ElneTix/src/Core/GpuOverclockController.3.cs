@@ -102,9 +102,9 @@ namespace ElneTix.Core
             private static NvapiApplyResult TryApplyFullPstates20Offsets(NvapiClient client, IntPtr gpu, NvapiPstates20Info info, int? coreOffset, int? memoryOffset)
             {
                 string message;
-                // A false return covers both a missing writable domain and nothing to change. In
-                // both cases no write is issued.
-                if (!SetRequestedOffsets(ref info, coreOffset, memoryOffset, out message))
+                // A false return or a non-empty message covers both a missing writable domain and
+                // nothing to change. In both cases no write is issued.
+                if (!SetRequestedOffsets(ref info, coreOffset, memoryOffset, out message) || !string.IsNullOrEmpty(message))
                 {
                     return new NvapiApplyResult { available = true, success = false, message = message };
                 }
