@@ -118,6 +118,9 @@ namespace ElneTix.Tests
             var frame = (IDictionary)Call(null, "BuildSteelSeriesFrame", device, request, 0);
             var lit = frame.Keys.Cast<byte>().Where(code => (byte)frame[code].GetType().GetProperty("R").GetValue(frame[code]) == 255).ToList();
             Assert.Equal(new byte[] { 0x4F, 0x50, 0x51, 0x52 }, lit.OrderBy(code => code));
+            // The first numbered lightbar segment is the lightbar's first code, not the logo's.
+            var lightbar = (Controller.LightingApplyRequest)Call(null, "NormalizeRequest", Parse("{\"effect\":\"steady\",\"color\":\"#FF0000\",\"brightness\":10,\"zone\":\"lightbar-zone-1\"}"), "steelseries-native");
+            Assert.Equal(new byte[] { 0x8D }, LitCodes((IDictionary)Call(null, "BuildSteelSeriesFrame", device, lightbar, 0)));
 
             var reports = ((IEnumerable)Call(null, "BuildSteelSeriesDirectWriteReports", frame)).Cast<byte[]>().ToList();
             Assert.All(reports, report => Assert.Equal(525, report.Length));
