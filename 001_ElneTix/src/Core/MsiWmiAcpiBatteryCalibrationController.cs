@@ -37,13 +37,10 @@ namespace ElneTix.Core
         private const string StageChargeToTen = "charge-to-ten";
         private const string StageCompleted = "completed";
         private const string StageNeedsRecovery = "needs-recovery";
-        /// <summary>
-        /// Flags for SetThreadExecutionState. EsContinuous alone clears any earlier system or
-        /// display requirement.
-        /// </summary>
-        private const uint EsContinuous = 0x80000000;
-        private const uint EsSystemRequired = 0x00000001;
-        private const uint EsDisplayRequired = 0x00000002;
+        private const uint PowerRequestContextSimpleString = 0x1;
+        private const int PowerRequestDisplayRequired = 0;
+        private const int PowerRequestSystemRequired = 1;
+        private static readonly IntPtr InvalidHandleValue = new IntPtr(-1);
 
         private readonly object _syncRoot = new object();
         private readonly Func<int> _getChargeLimit;
@@ -53,6 +50,7 @@ namespace ElneTix.Core
         private PersistedState _state;
         private Timer _worker;
         private bool _calibrationAssistActive;
+        private IntPtr _powerRequest;
 
         public string LastError { get; private set; } = string.Empty;
 
@@ -94,6 +92,10 @@ namespace ElneTix.Core
                 if (_state.NeedsRecovery)
                 {
                     return Operation(false, "检测到上次校准未正常结束，请先恢复硬件控制状态。");
+                }
+                if (_state.Active)
+                {
+                    return Operation(false, "电池校准已在进行中。");
                 }
 
                 var power = ReadBatteryPowerSnapshot();
@@ -429,10 +431,21 @@ namespace ElneTix.Core
                 return;
             }
 
-            // Keep the system and display awake for as long as the run lasts. A return of 0 means
-            // Windows rejected the request.
-            var previous = SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired);
-            _calibrationAssistActive = previous != 0;
+            // Keep the system and display awake for as long as the run lasts. The power request is
+            // not tied to a thread, so it can be cleared from any thread.
+            if (_powerRequest == IntPtr.Zero)
+            {
+                var context = new ReasonContext { Version = 0, Flags = PowerRequestContextSimpleString, SimpleReasonString = "Battery calibration in progress" };
+                var handle = PowerCreateRequest(ref context);
+                _powerRequest = handle == InvalidHandleValue ? IntPtr.Zero : handle;
+            }
+            _calibrationAssistActive = _powerRequest != IntPtr.Zero
+                && PowerSetRequest(_powerRequest, PowerRequestSystemRequired)
+                && PowerSetRequest(_powerRequest, PowerRequestDisplayRequired);
+            if (!_calibrationAssistActive)
+            {
+                ReleasePowerRequestLocked();
+            }
             _state.AssistActive = _calibrationAssistActive;
             _state.AssistStatus = _calibrationAssistActive ? "已启用校准辅助" : "辅助策略未启用";
             _state.AssistDetails = _calibrationAssistActive
@@ -446,12 +459,24 @@ namespace ElneTix.Core
             {
                 // Only clears the requirement if this instance set it, and leaves the requirement
                 // from no other caller.
-                SetThreadExecutionState(EsContinuous);
+                ReleasePowerRequestLocked();
                 _calibrationAssistActive = false;
             }
             _state.AssistActive = false;
             _state.AssistStatus = "未启用";
             _state.AssistDetails = string.IsNullOrWhiteSpace(details) ? "校准辅助策略未启用。" : details;
+        }
+
+        private void ReleasePowerRequestLocked()
+        {
+            if (_powerRequest == IntPtr.Zero)
+            {
+                return;
+            }
+            PowerClearRequest(_powerRequest, PowerRequestDisplayRequired);
+            PowerClearRequest(_powerRequest, PowerRequestSystemRequired);
+            CloseHandle(_powerRequest);
+            _powerRequest = IntPtr.Zero;
         }
 
         /// <summary>
@@ -824,8 +849,29 @@ namespace ElneTix.Core
             return utc.HasValue ? utc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : "未记录";
         }
 
-        [DllImport("kernel32.dll")]
-        private static extern uint SetThreadExecutionState(uint esFlags);
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct ReasonContext
+        {
+            public uint Version;
+            public uint Flags;
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string SimpleReasonString;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr PowerCreateRequest(ref ReasonContext context);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool PowerSetRequest(IntPtr powerRequest, int requestType);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool PowerClearRequest(IntPtr powerRequest, int requestType);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool CloseHandle(IntPtr handle);
 
         private sealed class BatteryPowerSnapshot
         {
