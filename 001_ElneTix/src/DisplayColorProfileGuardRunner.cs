@@ -48,9 +48,13 @@ namespace ElneTix
                 // Creating both named events before starting the child keeps them alive across its
                 // startup, so a stop or reload sent meanwhile is held rather than lost when the
                 // child opens the same names.
-                using (var stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset, GuardStopEventName))
-                using (var reloadEvent = new EventWaitHandle(false, EventResetMode.AutoReset, GuardReloadEventName))
+                var stopEvent = new EventWaitHandle(false, EventResetMode.ManualReset, GuardStopEventName);
+                var reloadEvent = new EventWaitHandle(false, EventResetMode.AutoReset, GuardReloadEventName);
+                try
                 {
+                    stopEvent.Reset();
+                    reloadEvent.Reset();
+
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = Application.ExecutablePath,
@@ -60,13 +64,41 @@ namespace ElneTix
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
 
-                    Process.Start(startInfo);
+                    Process process = Process.Start(startInfo);
+                    var holder = new Thread(() => HoldEventsUntilExit(process, stopEvent, reloadEvent));
+                    holder.IsBackground = true;
+                    holder.Start();
                     return true;
+                }
+                catch
+                {
+                    stopEvent.Dispose();
+                    reloadEvent.Dispose();
+                    throw;
                 }
             }
             catch (Exception)
             {
                 return false;
+            }
+        }
+
+        private static void HoldEventsUntilExit(Process process, EventWaitHandle stopEvent, EventWaitHandle reloadEvent)
+        {
+            try
+            {
+                using (process)
+                {
+                    process.WaitForExit();
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                stopEvent.Dispose();
+                reloadEvent.Dispose();
             }
         }
 
@@ -134,9 +166,9 @@ namespace ElneTix
                 using (var reloadEvent = new EventWaitHandle(false, EventResetMode.AutoReset, GuardReloadEventName))
                 {
                     // A previous guard that exited leaves nothing behind, but a named event kept
-                    // alive by another handle may still be signalled; clearing both keeps a stale
-                    // stop or reload from ending or forcing the first pass.
-                    stopEvent.Reset();
+                    // alive by another handle may still be signalled; the launcher clears both
+                    // before starting this process, so a stop found here was sent during startup
+                    // and is kept, while clearing reload keeps a stale reload from forcing a pass.
                     reloadEvent.Reset();
 
                     var controller = new Core.DisplayColorProfileController();
