@@ -54,7 +54,8 @@ namespace ElneTix
             // Prefers the page that actually yielded entries, then the constructed page, then the
             // search URL.
             supportUrl = FirstNonEmpty(scan.SupportUrl, supportUrl, BuildMsiSupportSearchUrl(modelQuery));
-            // Installed drivers are queried only when going online was allowed.
+            // Installed drivers are queried when going online was allowed or online entries need
+            // comparing.
             var combined = BuildComparedEntries(bios, scan.Entries, supportUrl, forceOnlineScan || allowOnlineScan);
             int updateAvailableCount = combined.Count(item => item.updateAvailable);
             int latestCount = combined.Count(item => item.onlineKnown && !item.updateAvailable);
@@ -302,9 +303,9 @@ namespace ElneTix
                 // row.
                 combined.Add(CreateManualEntry("BIOS", "BIOS", FirstNonEmpty(biosVersion, "未知"), biosDate, BuildAnchorUrl(supportUrl, "bios")));
             }
-            // Installed drivers are queried only when an online scan was allowed. Otherwise the
-            // list is empty and every non-BIOS online entry takes the unmatched branch below.
-            var installed = includeInstalledDrivers ? BuildInstalledDriverEntries(supportUrl) : new List<DriverUpdateEntry>();
+            // Installed drivers are queried when an online scan was allowed or online drivers need
+            // comparing. Otherwise the list is empty and there is no online driver to match.
+            var installed = includeInstalledDrivers || onlineDrivers.Count > 0 ? BuildInstalledDriverEntries(supportUrl) : new List<DriverUpdateEntry>();
             var matchedInstalledIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var online in onlineDrivers)
             {
@@ -579,7 +580,7 @@ namespace ElneTix
 
         private static bool IsBiosOrFirmware(string category)
         {
-            return ContainsText(category, "BIOS") || ContainsText(category, "Firmware") || ContainsText(category, "FW") || ContainsText(category, "EC") || ContainsText(category, "VBIOS");
+            return ContainsText(category, "BIOS") || ContainsText(category, "Firmware") || ContainsText(category, "FW") || Regex.IsMatch(category ?? string.Empty, @"\bEC\b", RegexOptions.IgnoreCase) || ContainsText(category, "VBIOS");
         }
 
         private static bool IsDriverCategory(string category)
@@ -972,7 +973,7 @@ namespace ElneTix
         {
             string category = FirstNonEmpty(item?.category, item?.type, string.Empty);
             if (ContainsText(category, "BIOS")) return 0;
-            if (ContainsText(category, "Firmware") || ContainsText(category, "FW") || ContainsText(category, "EC")) return 1;
+            if (ContainsText(category, "Firmware") || ContainsText(category, "FW") || Regex.IsMatch(category, @"\bEC\b", RegexOptions.IgnoreCase)) return 1;
             if (ContainsText(category, "Chipset") || ContainsText(category, "Management") || ContainsText(category, "Rapid") || ContainsText(category, "Dynamic")) return 2;
             if (ContainsText(category, "Graphics")) return 3;
             if (ContainsText(category, "LAN") || ContainsText(category, "Bluetooth")) return 4;

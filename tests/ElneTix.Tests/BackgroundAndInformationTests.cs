@@ -183,6 +183,11 @@ namespace ElneTix.Tests
             Assert.Equal("150.5MB", entry.GetType().GetProperty("size").GetValue(entry));
             Assert.Equal("https://r.jina.ai/https://www.msi.com/Laptop/x/support", Invoke(service, null, "BuildReaderUrl", "https://www.msi.com/Laptop/x/support"));
             Assert.Equal("https://r.jina.ai/https://a", Invoke(service, null, "BuildReaderUrl", "https://r.jina.ai/https://a"));
+
+            // Rapid Storage Technology is a driver, not EC firmware: it is matched against the installed drivers, not the BIOS.
+            var storage = Invoke(service, null, "ParseSupportMarkdown", "[Download](https://download.msi.com/dvr_exe/nb/intel_rst_19.5.zip)\nIntel Rapid Storage Technology Driver 19.5.0.1037 2024-01-01 10 MB\n", "https://www.msi.com/Laptop/x/support");
+            var compared = Assert.Single(((IEnumerable)Invoke(service, null, "BuildComparedEntries", null, storage, "https://www.msi.com/Laptop/x/support", false)).Cast<object>(), item => !"BIOS".Equals(item.GetType().GetProperty("category").GetValue(item)));
+            Assert.Equal("未检测到", compared.GetType().GetProperty("installedVersion").GetValue(compared));
         }
 
         [Fact]
