@@ -73,7 +73,7 @@ namespace ElneTix.Core
 
             lock (_syncRoot)
             {
-                // The current byte is read first so that its top bit survives the write; if that
+                // The current byte is read first and the write sets its top bit; if that
                 // read fails nothing is written.
                 byte? currentValue = ReadBatteryChargeLimitByteLocked();
                 if (!currentValue.HasValue)
@@ -182,10 +182,10 @@ namespace ElneTix.Core
 
         private static byte BuildBatteryChargeLimitWriteValue(int currentValue, byte percent)
         {
-            // Replaces the low seven bits with percent and keeps the top bit, e.g. current 0xD0
+            // Replaces the low seven bits with percent and sets the top bit, e.g. current 0xD0
             // with percent 60 gives 0xD0 - 0x50 + 60 = 0xBC.
             int keepLowBits = currentValue & 0x7F;
-            return (byte)(currentValue - keepLowBits + percent);
+            return (byte)((currentValue - keepLowBits + percent) | 0x80);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ElneTix.Core;
 using Xunit;
 
@@ -162,6 +163,11 @@ namespace ElneTix.Tests
             Assert.Equal(-1, controller.GetBatteryChargeLimit());
             Assert.False(controller.SetBatteryChargeLimit(80));
             Assert.NotEqual(string.Empty, controller.LastError);
+            // A limit written while the limit is off (bit 7 clear) turns it on: stored 80 becomes 0xD0.
+            foreach (var type in new[] { typeof(MsiWmiAcpiBatteryChargeController), typeof(EcIoInterface) })
+            {
+                Assert.Equal((byte)0xD0, type.GetMethod("BuildBatteryChargeLimitWriteValue", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 0x50, (byte)80 }));
+            }
         }
 
         [Fact]
