@@ -1577,6 +1577,11 @@ namespace ElneTix.Core
             if (displayTemps == null || displayTemps.Length == 0)
             {
                 displayTemps = curve?.TempThresholdsUp;
+                // The six up-thresholds lack the minimum, so it is carried over from the existing data.
+                if (displayTemps != null && displayTemps.Length == 6)
+                {
+                    displayTemps = new[] { ReadTemperatureCurveValues(existingTemps)[0] }.Concat(displayTemps).ToArray();
+                }
             }
 
             // The payload mirrors the 8-byte read layout: [min, top, limit, up1..up5]. If the
