@@ -1028,8 +1028,9 @@ namespace ElneTix.Core
                     break;
             }
 
-            // Bit 1 of 0xD1 is set in every mode before the first write.
+            // Bit 1 of 0xD1 is set and bit 0 cleared in every mode before the first write.
             ecD1_new |= 0x02;
+            ecD1_new &= unchecked((byte)~0x01);
 
             // The order is 0xD1 with bit 1, then 0x2E, then 0xD1 again with bit 0 added. A failure
             // at any step returns false with the earlier writes left in place.

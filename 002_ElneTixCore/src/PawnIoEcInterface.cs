@@ -331,8 +331,9 @@ namespace ElneTix.Core
                     break;
             }
 
-            // Bit 0x02 is set in every mode before the first write.
+            // Bit 0x02 is set and bit 0x01 cleared in every mode before the first write.
             newControl |= 0x02;
+            newControl &= unchecked((byte)~0x01);
 
             if (!WriteEc(0xD1, newControl))
                 return false;

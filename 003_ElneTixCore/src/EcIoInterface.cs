@@ -582,6 +582,7 @@ namespace ElneTix.Core
 
             // Bit 1 of 0xD1 is set in every mode before the first write.
             reg93 |= (byte)(1 << 1);
+            reg93 &= unchecked((byte)~(1 << 0));
 
             // Write order: 0xD1 without bit 0, then 0x2E, then 0xD1 again with bit 0 set as the
             // last step. A failure midway returns false with earlier writes already applied.

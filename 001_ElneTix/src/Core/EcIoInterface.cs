@@ -583,8 +583,9 @@ namespace ElneTix.Core
                     newEcD1 |= 0x02;
                     break;
             }
-            // Bit 1 of 0xD1 is set in every mode before anything is written.
+            // Bit 1 of 0xD1 is set in every mode before anything is written, and bit 0 is cleared.
             newEcD1 |= 0x02;
+            newEcD1 &= unchecked((byte)~0x01);
             // The write order is fixed: 0xD1 first, then 0x2E, then 0xD1 again with bit 0 added. A
             // failure partway through can leave the registers partly updated.
             if (!WriteEc(0xD1, newEcD1)) return false;
