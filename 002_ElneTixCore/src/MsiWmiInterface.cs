@@ -1012,19 +1012,19 @@ namespace ElneTix.Core
             switch (mode)
             {
                 case 0: // Discrete only
-                    ec2E_new = (byte)((int)(byte)ec2E & ~0x40);
+                    ec2E_new = (byte)(ec2E & ~0x40);
                     // Discrete mode clears the hybrid bit and sets bit 2 of 0xD1, which is the
                     // pair of bits GetGpuMode checks.
-                    ecD1_new = (byte)((int)(byte)ecD1 | 0x04 | 0x02);
+                    ecD1_new = (byte)(ecD1 | 0x04 | 0x02);
                     break;
                 case 1: // Optimus
-                    ec2E_new = (byte)((int)(byte)ec2E | 0x40);
-                    ecD1_new = (byte)((int)(byte)ecD1 | 0x04 | 0x02);
+                    ec2E_new = (byte)(ec2E | 0x40);
+                    ecD1_new = (byte)(ecD1 | 0x04 | 0x02);
                     break;
                 case 2: // Integrated
-                    ec2E_new = (byte)((int)(byte)ec2E & ~0x40);
+                    ec2E_new = (byte)(ec2E & ~0x40);
                     // Integrated mode clears bit 2 of 0xD1 and the hybrid bit; bit 1 is still set.
-                    ecD1_new = (byte)(((int)(byte)ecD1 & ~0x04) | 0x02);
+                    ecD1_new = (byte)((ecD1 & ~0x04) | 0x02);
                     break;
             }
 
@@ -1034,11 +1034,11 @@ namespace ElneTix.Core
 
             // The order is 0xD1 with bit 1, then 0x2E, then 0xD1 again with bit 0 added. A failure
             // at any step returns false with the earlier writes left in place.
-            if (!WriteEc(0xD1, (byte)ecD1_new)) return false;
-            if (!WriteEc(0x2E, (byte)ec2E_new)) return false;
+            if (!WriteEc(0xD1, ecD1_new)) return false;
+            if (!WriteEc(0x2E, ec2E_new)) return false;
 
             ecD1_new |= 0x01;
-            if (!WriteEc(0xD1, (byte)ecD1_new)) return false;
+            if (!WriteEc(0xD1, ecD1_new)) return false;
 
             return true;
         }

@@ -520,13 +520,13 @@ namespace ElneTix.Core
         {
             // The result comes from bit 6 of 0x2E and bit 2 of 0xD1: both set gives 1; only 0xD1
             // bit 2 gives 0; 0xD1 bit 2 clear gives 2 whatever 0x2E holds.
-            int reg1 = ReadEc(0x2E);
-            int reg2 = ReadEc(0xD1);
-            if (reg1 < 0 || reg2 < 0)
+            int ecVal2E = ReadEc(0x2E);
+            int ecValD1 = ReadEc(0xD1);
+            if (ecVal2E < 0 || ecValD1 < 0)
                 return -1;
 
-            bool isDiscrete = (reg1 & (1 << 6)) != 0;
-            bool isHybrid = (reg2 & (1 << 2)) != 0;
+            bool isDiscrete = (ecVal2E & (1 << 6)) != 0;
+            bool isHybrid = (ecValD1 & (1 << 2)) != 0;
 
             if (isDiscrete && isHybrid) return 1;
             if (!isDiscrete && isHybrid) return 0;
@@ -550,52 +550,52 @@ namespace ElneTix.Core
             // only leaves LastError set while the EC writes still go ahead.
             WriteGpuModeUefiVariable(mode);
 
-            int reg1 = ReadEc(0x2E);
-            int reg2 = ReadEc(0xD1);
-            if (reg1 < 0 || reg2 < 0)
+            int ecVal2E = ReadEc(0x2E);
+            int ecValD1 = ReadEc(0xD1);
+            if (ecVal2E < 0 || ecValD1 < 0)
             {
                 LastError = "读取EC寄存器失败";
                 return false;
             }
 
-            byte regF = (byte)reg1;
-            byte reg93 = (byte)reg2;
+            byte newEc2E = (byte)ecVal2E;
+            byte newEcD1 = (byte)ecValD1;
 
             switch (mode)
             {
                 case 0:
-                    regF &= unchecked((byte)~(1 << 6));
-                    reg93 |= (byte)((1 << 2) | (1 << 1));
+                    newEc2E &= unchecked((byte)~(1 << 6));
+                    newEcD1 |= (byte)((1 << 2) | (1 << 1));
                     break;
                 case 1:
-                    regF |= (byte)(1 << 6);
-                    reg93 |= (byte)((1 << 2) | (1 << 1));
+                    newEc2E |= (byte)(1 << 6);
+                    newEcD1 |= (byte)((1 << 2) | (1 << 1));
                     break;
                 case 2:
-                    regF &= unchecked((byte)~(1 << 6));
-                    reg93 &= unchecked((byte)~(1 << 2));
-                    reg93 |= (byte)(1 << 1);
+                    newEc2E &= unchecked((byte)~(1 << 6));
+                    newEcD1 &= unchecked((byte)~(1 << 2));
+                    newEcD1 |= (byte)(1 << 1);
                     break;
                 default:
                     break;
             }
 
             // Bit 1 of 0xD1 is set in every mode before the first write.
-            reg93 |= (byte)(1 << 1);
-            reg93 &= unchecked((byte)~(1 << 0));
+            newEcD1 |= (byte)(1 << 1);
+            newEcD1 &= unchecked((byte)~(1 << 0));
 
             // Write order: 0xD1 without bit 0, then 0x2E, then 0xD1 again with bit 0 set as the
             // last step. A failure midway returns false with earlier writes already applied.
-            if (!WriteEc(0xD1, reg93))
+            if (!WriteEc(0xD1, newEcD1))
                 return false;
 
-            if (!WriteEc(0x2E, regF))
+            if (!WriteEc(0x2E, newEc2E))
                 return false;
 
-            reg93 |= (byte)(1 << 0);
-            reg93 |= (byte)(1 << 0);
+            newEcD1 |= (byte)(1 << 0);
+            newEcD1 |= (byte)(1 << 0);
 
-            if (!WriteEc(0xD1, reg93))
+            if (!WriteEc(0xD1, newEcD1))
                 return false;
 
             return true;
