@@ -973,7 +973,7 @@ namespace ElneTix
         {
             string category = FirstNonEmpty(item?.category, item?.type, string.Empty);
             if (ContainsText(category, "BIOS")) return 0;
-            if (ContainsText(category, "Firmware") || ContainsText(category, "FW") || Regex.IsMatch(category, @"\bEC\b", RegexOptions.IgnoreCase)) return 1;
+            if (IsBiosOrFirmware(category)) return 1;
             if (ContainsText(category, "Chipset") || ContainsText(category, "Management") || ContainsText(category, "Rapid") || ContainsText(category, "Dynamic")) return 2;
             if (ContainsText(category, "Graphics")) return 3;
             if (ContainsText(category, "LAN") || ContainsText(category, "Bluetooth")) return 4;
