@@ -432,13 +432,11 @@ namespace ElneTix.Core
             }
 
             // Keep the system and display awake for as long as the run lasts. The power request is
-            // not tied to a thread, so it can be cleared from any thread.
-            if (_powerRequest == IntPtr.Zero)
-            {
-                var context = new ReasonContext { Version = 0, Flags = PowerRequestContextSimpleString, SimpleReasonString = "Battery calibration in progress" };
-                var handle = PowerCreateRequest(ref context);
-                _powerRequest = handle == InvalidHandleValue ? IntPtr.Zero : handle;
-            }
+            // not tied to a thread, so it can be cleared from any thread. An inactive assist holds
+            // no request, so a new one is created here.
+            var context = new ReasonContext { Version = 0, Flags = PowerRequestContextSimpleString, SimpleReasonString = "Battery calibration in progress" };
+            var handle = PowerCreateRequest(ref context);
+            _powerRequest = handle == InvalidHandleValue ? IntPtr.Zero : handle;
             _calibrationAssistActive = _powerRequest != IntPtr.Zero
                 && PowerSetRequest(_powerRequest, PowerRequestSystemRequired)
                 && PowerSetRequest(_powerRequest, PowerRequestDisplayRequired);
